@@ -1,4 +1,3 @@
-using ModelCommon;
 using System;
 using System.Net;
 using System.Net.Mail;

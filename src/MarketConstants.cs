@@ -1,4 +1,3 @@
-using ModelCommon;
 namespace EvdeRex
 {
     class MarketConstants

@@ -66,6 +66,11 @@ namespace EvdeRex
             }
         }
 
+        public void doLogin(int requestId)
+        {
+            throw new NotImplementedException();
+        }
+
         public override void onTimeSendHeartbeat()
         {
             NetworkUtils.sendMessage(receiveSocket, heartbeatMessage, sbHeartbeat);

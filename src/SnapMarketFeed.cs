@@ -84,6 +84,7 @@ namespace EvdeRex
         {
             cancellationTokenSource.Cancel();
             cancellationTokenSource = new CancellationTokenSource();
+            receiveSocket.Close();
         }
     }
 }

@@ -1,0 +1,219 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using CommonClassLib;
+using Xunit;
+
+namespace EvdeRex.Tests
+{
+    public class ServerTests
+    {
+        const string M = CommandCode.MARKET01;
+        const string Head = "MARKET01@@@@@@&";
+
+        static bool UdpBound(int port)
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port);
+        }
+
+        [Fact]
+        public void InitAndFireOpenTheListenerAndFeedPortsAndStopClosesThem()
+        {
+            using (var server = new TestServer("DBShare", ""))
+            {
+                new TestClient().Dispose();
+                Assert.True(UdpBound(9800) && UdpBound(9801));
+                server.Stop();
+                Assert.Throws<SocketException>(() => new TestClient());
+                Assert.False(UdpBound(9800) || UdpBound(9801));
+            }
+        }
+
+        [Fact]
+        public void HeartbeatIsAnswered()
+        {
+            using (new TestServer("DBShare", ""))
+            using (var c = new TestClient())
+            {
+                c.Send(CommandCode.HEARTBIT);
+                byte[] response = MessagePackage.GetHeartBeatResponse();
+                Assert.Equal("{(len=15)HEARTBIT@@@@@@&}", Encoding.ASCII.GetString(response));
+                Assert.Equal("HEARTBIT@@@@@@&", c.Receive());
+            }
+        }
+
+        [Fact]
+        public void SubscribedContractsReceiveDatagramsAndStoredSnapshotComesFirst()
+        {
+            using (new TestServer("DBShare", ""))
+            using (var a = new TestClient())
+            {
+                a.Subscribe("+", "EXA,SUB2601;EXA,SUB2602");
+                TestServer.SendUdp(9800, "EXA@SUB2609@7@Z");
+                TestServer.SendUdp(9800, "EXA@SUB2601@100@Z");
+                TestServer.SendUdp(9800, "EXA@SUB2602@1@2@Y");
+                Assert.Equal(Head + "EXA@SUB2601@100@Z", a.Receive());
+                Assert.Equal(Head + "EXA@SUB2602@1@2@Y", a.Receive());
+                using (var b = new TestClient())
+                {
+                    b.Send(M, "10", "+", "", "EXA,SUB2609");
+                    Assert.Equal(Head + "EXA@SUB2609@7@Z", b.Receive());
+                }
+                Assert.Null(a.Receive(500));
+            }
+        }
+
+        [Fact]
+        public void NumericSystemCodeThrottlesEachContract()
+        {
+            using (new TestServer("DBShare", ""))
+            using (var a = new TestClient())
+            {
+                a.Subscribe("+", "EXA,THR2601;EXA,THR2602", "10", "1000");
+                TestServer.SendUdp(9800, "EXA@THR2601@1@Z");
+                TestServer.SendUdp(9800, "EXA@THR2601@2@Z");
+                TestServer.SendUdp(9800, "EXA@THR2602@3@Z");
+                Assert.Equal(Head + "EXA@THR2601@1@Z", a.Receive());
+                Assert.Equal(Head + "EXA@THR2602@3@Z", a.Receive());
+                Thread.Sleep(1200);
+                TestServer.SendUdp(9800, "EXA@THR2601@4@Z");
+                Assert.Equal(Head + "EXA@THR2601@4@Z", a.Receive());
+            }
+        }
+
+        [Fact]
+        public void MinusAndPlusTUnsubscribeAtTheSweepAndLongRequestsAreBatched()
+        {
+            using (new TestServer("DBShare", ""))
+            using (var a = new TestClient())
+            using (var b = new TestClient())
+            using (var big = new TestClient())
+            {
+                DateTime start = DateTime.Now;
+                TestServer.SendUdp(9800, "EXT@PT2601@5@Z");
+                a.Subscribe("+", "EXT,MI2601");
+                a.Subscribe("-", "EXT,MI2601");
+                b.Send(M, "10", "+T", "", "EXT,PT2601;EXT,PT2602");
+                Assert.Equal(Head + "EXT@PT2601@5@Z", b.Receive());
+                b.Subscribe("+T", "EXT,PT2602");
+                string many = string.Join(";", Enumerable.Range(0, 400).Select(i => "EXB,BIG" + i.ToString("0000")));
+                big.Send(M, "10", "+", "", many);
+                Thread.Sleep(1000);
+                TestServer.SendUdp(9800, "EXB@BIG0399@1@Y");
+                Assert.Equal(Head + "EXB@BIG0399@1@Y", big.Receive());
+                TestServer.SendUdp(9800, "EXT@MI2601@1@Y");
+                Assert.NotNull(a.Receive());
+
+                Thread.Sleep(TimeSpan.FromSeconds(62) - (DateTime.Now - start));
+                a.Send(CommandCode.HEARTBIT);
+                Assert.Equal("HEARTBIT@@@@@@&", a.Receive());
+                TestServer.SendUdp(9800, "EXT@MI2601@2@Y");
+                TestServer.SendUdp(9800, "EXT@PT2601@3@Y");
+                TestServer.SendUdp(9800, "EXT@PT2602@4@Y");
+                Assert.Equal(Head + "EXT@PT2602@4@Y", b.Receive());
+                Assert.Null(a.Receive(500));
+            }
+        }
+
+        [Fact]
+        public void SettlePriceSendsEveryStoredEntry()
+        {
+            using (new TestServer("DBShare", ""))
+            using (var a = new TestClient())
+            {
+                TestServer.SendUdp(9800, "EXS@SET2601@9@Z");
+                TestServer.SendUdp(9801, "0B\0\0" + new string('0', 8) + "EXS@SET2601@3@1");
+                TestServer.SendUdp(9801, "0C\0\0" + new string('0', 8) + "EXS@SET2601@3@2");
+                Thread.Sleep(300);
+                a.Send(CommandCode.SETTLEPRICE);
+                Assert.NotNull(a.WaitFor("EXS@SET2601@9@Z"));
+                Assert.NotNull(a.WaitFor("EXS@SET2601@3@1"));
+                Assert.NotNull(a.WaitFor("EXS@SET2601@3@2"));
+            }
+        }
+
+        [Fact]
+        public void FilterExchangeAndTargetProductDropDatagrams()
+        {
+            using (var server = new TestServer("DBShare", "", "FilterExchangeNo", "EXF", "TargetProductCode", "TPA"))
+            using (var a = new TestClient())
+            {
+                a.Subscribe("+", "EXF,TPA2601;EXG,TPA2602;EXG,TPB2601");
+                TestServer.SendUdp(9800, "EXF@TPA2601@1@Y");
+                TestServer.SendUdp(9800, "EXG@TPB2601@1@Y");
+                TestServer.SendUdp(9800, "EXG@TPA2602@1@Y");
+                Assert.Equal(Head + "EXG@TPA2602@1@Y", a.Receive());
+                server.boot.UpdateFilterExchangeNo("");
+                TestServer.SendUdp(9800, "EXF@TPA2601@2@Y");
+                Assert.Equal(Head + "EXF@TPA2601@2@Y", a.Receive());
+            }
+        }
+
+        [Fact]
+        public void RedirectAndConnectableFlagsSteerTheFeed()
+        {
+            using (var main = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9811)))
+            using (var bak = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9812)))
+            using (var server = new TestServer("DBShare", "", "REDIRECT_SUB2", "127.0.0.1:9811", "REDIRECT_SUB2BAK", "127.0.0.1:9812"))
+            using (var a = new TestClient())
+            {
+                main.Client.ReceiveTimeout = bak.Client.ReceiveTimeout = 3000;
+                a.Subscribe("+", "EXR,RED2601");
+                server.boot.setRedirectFlag(true, true);
+                TestServer.SendUdp(9800, "EXR@RED2601@1@Y");
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.Equal("EXR@RED2601@1@Y", Encoding.ASCII.GetString(main.Receive(ref from)));
+                Assert.Equal("EXR@RED2601@1@Y", Encoding.ASCII.GetString(bak.Receive(ref from)));
+                Assert.Null(a.Receive(500));
+                server.boot.setConnectableFlag(true);
+                TestServer.SendUdp(9800, "EXR@RED2601@2@Y");
+                Assert.Equal(Head + "EXR@RED2601@2@Y", a.Receive());
+            }
+        }
+
+        [Fact]
+        public void SilentClientIsClosedAndLeavesTheStatistics()
+        {
+            using (var server = new TestServer("DBShare", ""))
+            using (var a = new TestClient())
+            {
+                a.Subscribe("+", "EXQ,STA2601");
+                var stats = server.boot.getStatistics();
+                Assert.Equal("1", stats["ClientCount"][0]);
+                string[] mine = stats[a.tcp.Client.LocalEndPoint.ToString()];
+                Assert.Equal("0", mine[0]);
+                Assert.Matches(@"^\d+,\d+$", mine[1]);
+                Assert.Matches(@"^\[\d\d:\d\d:\d\d\]$", mine[2]);
+
+                Assert.Null(a.Receive(80 * 1000));
+                Assert.Equal("0", server.boot.getStatistics()["ClientCount"][0]);
+            }
+        }
+
+        [Fact]
+        public void LogOutDataAndDiagnosisWriteTheirFiles()
+        {
+            using (var server = new TestServer("DBShare", "", "LogOutData", "Yes"))
+            using (var a = new TestClient())
+            {
+                a.Subscribe("+", "EXL,LOG2601");
+                TestServer.SendUdp(9800, "EXL@LOG2601@1@Y");
+                Assert.NotNull(a.Receive());
+                string addr = a.tcp.Client.LocalEndPoint.ToString();
+                string file = addr.Replace('.', '_').Replace(':', '_') + "_0.log";
+                Assert.Contains(addr + " Send : {(len=", TestServer.ReadLog(file));
+
+                object diagnosis = typeof(DispatcherImpl).GetField("diagnosisTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot.dispatcher);
+                diagnosis.GetType().GetField("intervalInSecond", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnosis, 1);
+                Thread.Sleep(2500);
+                Assert.Contains("LOG2601: " + addr + ";", TestServer.ReadLog("Diagnosis.log"));
+            }
+        }
+    }
+}

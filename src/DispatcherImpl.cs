@@ -93,10 +93,13 @@ namespace EvdeRex
             this.errorLogger = errorLogger;
             socketSenderDict = new ConcurrentDictionary<Socket, SendWorker>();
             contractSenderDict = new ConcurrentDictionary<string, ConcurrentDictionary<SendWorker, byte>>();
+            brokerSenderDict = new ConcurrentDictionary<string, ConcurrentBag<SendWorker>>();
             unsubscribeDict = new ConcurrentDictionary<string, object>();
             backupWorkerBag = new ConcurrentDictionary<SendWorker, byte>();
             diagnosisTask = new DiagnosisTask(contractSenderDict);
             diagnosisTask.start();
+            stockPrxPusher = new StockPricePusher(errorLogger, socketSenderDict);
+            stockPrxPusher.start();
 
             var cfg = CfgManager.getInstance();
 
@@ -466,6 +469,10 @@ namespace EvdeRex
             {
                 UpdateSnapInfo(contract, marketData);
             }
+            else if (bundleType == ZD_ENTRY_TRADE_CACHE)
+            {
+                tradeCacheDict.GetOrAdd(contract, c => new TradeEntryHolder(bundleType)).addData(marketData);
+            }
 
             if (!contractSenderDict.TryGetValue(contract, out ConcurrentDictionary<SendWorker, byte> sendWorkerBag))
             {
@@ -729,6 +736,7 @@ namespace EvdeRex
                 }
             }
             diagnosisTask.stop();
+            stockPrxPusher.stop();
             foreach (var task in sendTaskList)
             {
                 task.Abort();
@@ -736,9 +744,13 @@ namespace EvdeRex
             sendTaskList.Clear();
             foreach (var sendworkList in ThreadSendWorkList)
             {
-                foreach (var sendworker in sendworkList)
+                // A worker already marked broken is being removed by removeClient, which frees it.
+                foreach (var sendworker in sendworkList.ToArray())
                 {
-                    sendworker.leaveSendProcess();
+                    if (!sendworker.isSocketBroken)
+                    {
+                        sendworker.leaveSendProcess();
+                    }
                 }
             }
             ThreadSendWorkList.Clear();

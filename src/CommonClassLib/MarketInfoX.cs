@@ -1,8 +1,8 @@
-using System;
-
 namespace CommonClassLib
 {
-    // Placeholder until the trade-list issue lands.
+    /// <summary>
+    /// One trade of the trade cache: fields 2 to 5 of the '@'-split bundle "EXCH@CONTRACT@time@flag@price@number@...".
+    /// </summary>
     public class MarketInfoX
     {
         public string time;
@@ -12,7 +12,11 @@ namespace CommonClassLib
 
         public void MyReadString(string text)
         {
-            throw new NotImplementedException();
+            string[] f = text.Split('@');
+            time = f.Length > 2 ? f[2] : "";
+            tradeFlag = f.Length > 3 ? f[3] : "";
+            currPrice = f.Length > 4 ? f[4] : "";
+            currNumber = f.Length > 5 ? f[5] : "";
         }
     }
 }

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Threading;
 using NLog;
 using System.Data.SqlClient;
+using CommonClassLib;
 
 namespace EvdeRex
 {
@@ -24,6 +25,7 @@ namespace EvdeRex
         public ZDLogger errorLogger;
         public ZDLogger clientInLogger;
         private PriceRightChecker priceRightChecker;
+        private TradeDateGenerator tradeDateGenerator;
         public const string rsaKeyFile = "RSAKeys.xml";
         private System.Threading.Timer retryConnectTimer;
         private const int DataHeaderLength = 12;    //报文头长度
@@ -418,6 +420,17 @@ namespace EvdeRex
             
             clientWaiter.start();
             clientWaiter.CheckClientStatus();
+            setupTradeDate(0);
+        }
+
+        // Sets the trade-date broadcast up for today; its exit event at GetDayDataHour o'clock
+        // sets it up again for the new day.
+        private void setupTradeDate(int eventID)
+        {
+            CfgManager cfgMan = CfgManager.getInstance();
+            tradeDateGenerator = new TradeDateGenerator(cfgMan.DBShare, errorLogger);
+            tradeDateGenerator.setup(dispatcher, DateTime.Today.DayOfWeek, cfgMan.MondayStartTimeSpecial);
+            tradeDateGenerator.setExitEvent(new EventDetail() { eventID = -1, timeSpan = new TimeSpan(int.Parse(cfgMan.GetDayDataHour), 0, 0), eventHandler = setupTradeDate });
         }
 
         public Dictionary<string, string[]> getStatistics()

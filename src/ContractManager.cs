@@ -139,6 +139,7 @@ namespace EvdeRex
         {
             ContractManager.settlePrxData.Clear();
             List<CommodityPrice> commodityPriceList = new List<CommodityPrice>();
+            List<string> rows = new List<string>();
             using (SqlConnection conn = new SqlConnection(ContractManager.DB_CONN_DESC))
             {
                 SqlCommand cmd = new SqlCommand(SQL_CLIENT_CONTRACT, conn);
@@ -151,8 +152,18 @@ namespace EvdeRex
                         commodityPrice.contract = reader.GetString(0);
                         commodityPrice.Price = reader.IsDBNull(12) ? 0M : reader.GetDecimal(12);
                         commodityPriceList.Add(commodityPrice);
+                        object[] row = new object[reader.FieldCount];
+                        reader.GetValues(row);
+                        rows.Add(string.Join(",", row));
                     }
                 }
+            }
+            string list = string.Join(";", rows);
+            lock (ContractManager.contractLock)
+            {
+                ContractManager.clientContracts = Encoding.UTF8.GetBytes(list + "}");
+                ContractManager.byteCountContracts = ContractManager.clientContracts.Length - 1;
+                ContractManager.charCountContracts = list.Length;
             }
             List<List<CommodityPrice>> groupList = ConvertToGroupList(commodityPriceList);
             foreach (List<CommodityPrice> groupItem in groupList)

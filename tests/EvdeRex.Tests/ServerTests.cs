@@ -192,6 +192,7 @@ namespace EvdeRex.Tests
                 Assert.Matches(@"^\[\d\d:\d\d:\d\d\]$", mine[2]);
 
                 Assert.Null(a.Receive(80 * 1000));
+                Thread.Sleep(500);
                 Assert.Equal("0", server.boot.getStatistics()["ClientCount"][0]);
             }
         }

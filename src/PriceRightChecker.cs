@@ -68,7 +68,16 @@ namespace EvdeRex
 
         public void doLogin(int requestId)
         {
-            throw new NotImplementedException();
+            var loginMsg = new PrxRightCheckMsg();
+            loginMsg.ClientIP = ((System.Net.IPEndPoint)receiveSocket.LocalEndPoint).Address.ToString();
+
+            BizMessageHeader header = new BizMessageHeader();
+            header.requestId = requestId.ToString();
+            header.command = "login";
+
+            var gb = System.Text.Encoding.UTF8.GetBytes(JsonHelper.SerializeObject(loginMsg, ""));
+            header.setBinaryData(gb, 0, gb.Length);
+            sendBizMessage(header);
         }
 
         public override void onTimeSendHeartbeat()
@@ -171,7 +180,7 @@ namespace EvdeRex
             {
                 //当前权限服务器未连接，默认权限检查成功
                 sessionStateObj.isRightOk = true;
-                sessionStateObj.retRightMsg = "";
+                sessionStateObj.retRightMsg = "stock|;future|;";
                 sessionStateObj.allDone.Set();
                 return;
             }

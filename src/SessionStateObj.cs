@@ -55,7 +55,7 @@ namespace EvdeRex
 
             if (forbiddenFutureCodes != null)
             {
-                fromIndex = rightToken.IndexOf("|", pos) + 1;
+                fromIndex = rightToken.IndexOf("future|") + 7;
                 pos = rightToken.IndexOf(";", fromIndex);
 
                 foreach (var exItem in rightToken.Substring(fromIndex, pos - fromIndex).Split(','))

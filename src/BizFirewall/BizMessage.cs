@@ -1,10 +1,15 @@
 using System;
 using System.Net.Sockets;
 using System.Text;
+using AuthCommon;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace BizFirewall
 {
-    // Placeholder until the auth-link issue lands.
+    /// <summary>
+    /// A message of the auth link: its header, sent as one JSON object, then the header's binary payload.
+    /// </summary>
     public class BizMessage
     {
         public BizMessageHeader msgHeader;
@@ -14,6 +19,9 @@ namespace BizFirewall
     {
     }
 
+    /// <summary>
+    /// The "hb" message; anyString is its payload.
+    /// </summary>
     public class BizHeartbeatMessage : BizMessage
     {
         public string anyString;
@@ -31,41 +39,125 @@ namespace BizFirewall
         public string requestId;
         public string verion;
         public string encode;
+        [JsonConverter(typeof(StringEnumConverter))]
         public MessageMode messageMode;
+        [JsonIgnore]
         public string jsonStr;
+        [JsonIgnore]
         public byte[] byteArr;
+        [JsonIgnore]
         public int binaryOffset;
         public int binaryCount;
 
+        /// <summary>
+        /// Reads the header from a message body: the JSON object at its start, the payload after it.
+        /// </summary>
         public void fromJSONStr_header(byte[] raw)
         {
-            throw new NotImplementedException();
+            int end = 0;
+            int depth = 0;
+            bool inString = false;
+            for (int i = 0; i < raw.Length && end == 0; i++)
+            {
+                byte b = raw[i];
+                if (inString)
+                {
+                    if (b == '\\')
+                    {
+                        i++;
+                    }
+                    else if (b == '"')
+                    {
+                        inString = false;
+                    }
+                }
+                else if (b == '"')
+                {
+                    inString = true;
+                }
+                else if (b == '{')
+                {
+                    depth++;
+                }
+                else if (b == '}' && --depth == 0)
+                {
+                    end = i + 1;
+                }
+            }
+            if (end == 0)
+            {
+                throw new FormatException("no message header");
+            }
+            jsonStr = Encoding.UTF8.GetString(raw, 0, end);
+            JsonConvert.PopulateObject(jsonStr, this);
+            byteArr = raw;
+            binaryOffset = end;
+            binaryCount = Math.Min(binaryCount, raw.Length - end);
         }
 
         public void setBinaryData(byte[] data, int offset, int count)
         {
-            throw new NotImplementedException();
+            messageMode = MessageMode.Binary;
+            byteArr = data;
+            binaryOffset = offset;
+            binaryCount = count;
         }
     }
 
     public class NetworkUtils
     {
+        /// <summary>
+        /// Sends the message as one frame {(len=N)HEADER_JSON PAYLOAD}; sb is reused for the header text.
+        /// </summary>
         public static void sendMessage(Socket socket, BizMessage message, StringBuilder sb)
         {
-            throw new NotImplementedException();
+            BizMessageHeader header = message.msgHeader;
+            BizHeartbeatMessage heartbeat = message as BizHeartbeatMessage;
+            if (heartbeat != null)
+            {
+                header = new BizMessageHeader();
+                header.command = "hb";
+                header.verion = "1.0";
+                header.encode = "UTF-8";
+                byte[] any = Encoding.UTF8.GetBytes(heartbeat.anyString ?? "");
+                if (any.Length > 0)
+                {
+                    header.setBinaryData(any, 0, any.Length);
+                }
+            }
+            sb.Clear();
+            sb.Append(JsonConvert.SerializeObject(header));
+            byte[] head = Encoding.UTF8.GetBytes(sb.ToString());
+            byte[] prefix = Encoding.ASCII.GetBytes("{(len=" + (head.Length + header.binaryCount) + ")");
+            byte[] frame = new byte[prefix.Length + head.Length + header.binaryCount + 1];
+            Buffer.BlockCopy(prefix, 0, frame, 0, prefix.Length);
+            Buffer.BlockCopy(head, 0, frame, prefix.Length, head.Length);
+            if (header.binaryCount > 0)
+            {
+                Buffer.BlockCopy(header.byteArr, header.binaryOffset, frame, prefix.Length + head.Length, header.binaryCount);
+            }
+            frame[frame.Length - 1] = (byte)'}';
+            NetworkLogic.syncSend(socket, frame, 0, frame.Length);
         }
     }
 
     public class JsonHelper
     {
+        /// <summary>
+        /// The object as JSON; a non-empty format is the format of its dates.
+        /// </summary>
         public static string SerializeObject(object o, string format)
         {
-            throw new NotImplementedException();
+            if (String.IsNullOrEmpty(format))
+            {
+                return JsonConvert.SerializeObject(o);
+            }
+            return JsonConvert.SerializeObject(o, new IsoDateTimeConverter() { DateTimeFormat = format });
         }
 
         public static T DeserializeJsonToObject<T>(string json)
         {
-            throw new NotImplementedException();
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 }

@@ -143,16 +143,9 @@ namespace BizFirewall
 
     public class JsonHelper
     {
-        /// <summary>
-        /// The object as JSON; a non-empty format is the format of its dates.
-        /// </summary>
         public static string SerializeObject(object o, string format)
         {
-            if (String.IsNullOrEmpty(format))
-            {
-                return JsonConvert.SerializeObject(o);
-            }
-            return JsonConvert.SerializeObject(o, new IsoDateTimeConverter() { DateTimeFormat = format });
+            return JsonConvert.SerializeObject(o);
         }
 
         public static T DeserializeJsonToObject<T>(string json)

@@ -29,7 +29,6 @@ namespace CommonClassLib
 
     public enum LogType
     {
-        ERROR = 1,
-        WARNING = 3
+        ERROR = 1
     }
 }

@@ -40,14 +40,6 @@ namespace Cowboy.Sockets
 
     public class TcpServerDisconnectedEventArgs : EventArgs
     {
-        public TcpServerDisconnectedEventArgs(EndPoint remoteEndPoint, EndPoint localEndPoint)
-        {
-            RemoteEndPoint = remoteEndPoint;
-            LocalEndPoint = localEndPoint;
-        }
-
-        public EndPoint RemoteEndPoint { get; private set; }
-        public EndPoint LocalEndPoint { get; private set; }
     }
 
     public class TcpServerDataReceivedEventArgs : EventArgs
@@ -195,7 +187,6 @@ namespace Cowboy.Sockets
         // Closes the given connection once and raises ServerDisconnected; Connect may be called again.
         private void Lost(TcpClient client)
         {
-            EndPoint local;
             lock (sync)
             {
                 if (tcp != client)
@@ -205,7 +196,6 @@ namespace Cowboy.Sockets
 
                 tcp = null;
                 stream = null;
-                local = LocalEndPoint;
                 state = TcpSocketConnectionState.Closed;
             }
 
@@ -213,7 +203,7 @@ namespace Cowboy.Sockets
             var disconnected = ServerDisconnected;
             if (disconnected != null)
             {
-                disconnected(this, new TcpServerDisconnectedEventArgs(remoteEndPoint, local));
+                disconnected(this, new TcpServerDisconnectedEventArgs());
             }
         }
     }

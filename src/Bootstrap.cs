@@ -428,7 +428,13 @@ namespace EvdeRex
         private void setupTradeDate(int eventID)
         {
             CfgManager cfgMan = CfgManager.getInstance();
-            tradeDateGenerator = new TradeDateGenerator(cfgMan.DBShare, errorLogger);
+            // In STOCK mode DBShare holds several connection strings; the futures one has no "Stock" in it.
+            string futureShareDB = cfgMan.DBShare;
+            if ("STOCK".Equals(cfgMan.SqlGetContracts, StringComparison.CurrentCultureIgnoreCase))
+            {
+                futureShareDB = cfgMan.DBShare.Split(':').FirstOrDefault(connStr => connStr.IndexOf("Stock") == -1);
+            }
+            tradeDateGenerator = new TradeDateGenerator(futureShareDB, errorLogger);
             tradeDateGenerator.setup(dispatcher, DateTime.Today.DayOfWeek, cfgMan.MondayStartTimeSpecial);
             tradeDateGenerator.setExitEvent(new EventDetail() { eventID = -1, timeSpan = new TimeSpan(int.Parse(cfgMan.GetDayDataHour), 0, 0), eventHandler = setupTradeDate });
         }

@@ -255,7 +255,7 @@ namespace EvdeRex
 
                         if (nightDay.DayOfWeek == DayOfWeek.Saturday && chstr.CrossDay > 0)
                         {
-                            nightDay.AddDays(2);
+                            nightDay = nightDay.AddDays(2);
                         }
 
                         if (nightDay.DayOfWeek == DayOfWeek.Friday && chstr.CrossDay > 0)

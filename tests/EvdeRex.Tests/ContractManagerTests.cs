@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AuthCommon;
@@ -112,11 +113,16 @@ namespace EvdeRex.Tests
         [Fact]
         public void StockModeReadsBothDatabasesAndStockClientsGetEverySnapshot()
         {
-            using (new TestServer("SQL_GET_CONTRACTS", "STOCK", "DBShare", Db + "ForeignShare:" + Db + "Stock"))
+            using (var server = new TestServer("SQL_GET_CONTRACTS", "STOCK", "DBShare", Db + "ForeignShare:" + Db + "Stock"))
             using (var c = new TestClient())
             using (var s = new TestClient())
             {
                 Assert.Equal(new[] { "CL3012", "CL3101", "ES3012", "HSI3012", "CA3M", "00005", "00700" }, ContractManager.allContracts);
+                // the trade-date setup reads its products from the futures database
+                object gen = typeof(Bootstrap).GetField("tradeDateGenerator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot);
+                var products = (List<TradeDate>)typeof(TradeDateGenerator).GetField("GlobalContractInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gen);
+                Assert.Contains(products, p => p.ContractStr == "CL");
+                Assert.False(server.log.Has("SqlException"));
                 c.Send(CommandCode.GetSettlePrice);
                 Assert.Equal("GetSettlePrice@@@@@@&" + Settle + "CA3M@9120.5^00700@380.2^00005@65.15", c.Receive());
 

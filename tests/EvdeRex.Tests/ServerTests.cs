@@ -208,12 +208,11 @@ namespace EvdeRex.Tests
                 Assert.NotNull(a.Receive());
                 string addr = a.tcp.Client.LocalEndPoint.ToString();
                 string file = addr.Replace('.', '_').Replace(':', '_') + "_0.log";
-                Assert.Contains(addr + " Send : {(len=", TestServer.ReadLog(file));
+                Assert.True(TestServer.LogHas(file, addr + " Send : {(len="));
 
                 object diagnosis = typeof(DispatcherImpl).GetField("diagnosisTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot.dispatcher);
                 diagnosis.GetType().GetField("intervalInSecond", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnosis, 1);
-                Thread.Sleep(2500);
-                Assert.Contains("LOG2601: " + addr + ";", TestServer.ReadLog("Diagnosis.log"));
+                Assert.True(TestServer.LogHas("Diagnosis.log", "LOG2601: " + addr + ";"));
             }
         }
     }

@@ -133,6 +133,14 @@ namespace EvdeRex.Tests
             }
         }
 
+        /// <summary>
+        /// Waits, within a bound, for a log file that the program writes on another thread to hold the text.
+        /// </summary>
+        public static bool LogHas(string path, string text)
+        {
+            return SpinWait.SpinUntil(() => File.Exists(path) && ReadLog(path).Contains(text), 10000);
+        }
+
         public static void SendUdp(int port, string datagram)
         {
             using (var udp = new UdpClient())

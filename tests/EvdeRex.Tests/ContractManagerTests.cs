@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using AuthCommon;
@@ -119,8 +118,7 @@ namespace EvdeRex.Tests
             {
                 Assert.Equal(new[] { "CL3012", "CL3101", "ES3012", "HSI3012", "CA3M", "00005", "00700" }, ContractManager.allContracts);
                 // the trade-date setup reads its products from the futures database
-                object gen = typeof(Bootstrap).GetField("tradeDateGenerator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot);
-                var products = (List<TradeDate>)typeof(TradeDateGenerator).GetField("GlobalContractInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gen);
+                var products = (List<TradeDate>)TradeDateTests.Field(TradeDateTests.Field(server.boot, "tradeDateGenerator"), "GlobalContractInfo");
                 Assert.Contains(products, p => p.ContractStr == "CL");
                 Assert.False(server.log.Has("SqlException"));
                 c.Send(CommandCode.GetSettlePrice);

@@ -21,7 +21,8 @@ namespace EvdeRex.Tests
         {
             Send("REQ_PUBLIC_KEY");
             var pk = new NetInfo();
-            pk.MyReadString(Receive());
+            // Mono adds a pool thread only each half second, so the first server of a run may take seconds to answer.
+            pk.MyReadString(Receive(10000));
             return pk;
         }
 

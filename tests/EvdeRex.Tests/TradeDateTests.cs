@@ -58,7 +58,7 @@ namespace EvdeRex.Tests
             return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
         }
 
-        static object Field(object o, string name)
+        internal static object Field(object o, string name)
         {
             return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }

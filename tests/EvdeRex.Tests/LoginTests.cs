@@ -21,8 +21,7 @@ namespace EvdeRex.Tests
         {
             Send("REQ_PUBLIC_KEY");
             var pk = new NetInfo();
-            // Mono adds a pool thread only each half second, so the first server of a run may take seconds to answer.
-            pk.MyReadString(Receive(10000));
+            pk.MyReadString(Receive());
             return pk;
         }
 
@@ -50,7 +49,7 @@ namespace EvdeRex.Tests
 
         public string Exchange() => Decrypt(SendKey(Convert.ToBase64String(aes.Key)));
 
-        public string Login(string userId, int timeoutMs = 3000)
+        public string Login(string userId, int timeoutMs = 10000)
         {
             SendAes(Text(CommandCode.LOGIN, infoT: userId + "@"));
             return Decrypt(Receive(timeoutMs));

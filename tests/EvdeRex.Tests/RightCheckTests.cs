@@ -56,10 +56,10 @@ namespace EvdeRex.Tests
             using (var auth = new AuthStandIn())
             using (var server = new TestServer("DBShare", "", "DoRightCheck", "Yes"))
             {
-                Assert.True(auth.WaitFor("login ", 5000));
+                Assert.True(auth.WaitFor("login ", 10000));
                 var checker = typeof(Bootstrap).GetField("priceRightChecker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot);
                 ((PriceRightChecker)checker).onTimeSendHeartbeat();
-                Assert.True(auth.WaitFor("hb ", 3000));
+                Assert.True(auth.WaitFor("hb ", 10000));
                 auth.Restart();
                 Assert.True(auth.WaitFor("login ", 15000));
             }
@@ -74,7 +74,7 @@ namespace EvdeRex.Tests
             {
                 // The exchanges' contracts come from the database; set here.
                 ContractManager.prxCheckExchg2Contracts = new[] { "CME_NYMEX", "SGX", "CME" }.ToDictionary(x => x, x => new List<string> { x + "2601" });
-                Assert.True(auth.WaitFor("login ", 5000));
+                Assert.True(auth.WaitFor("login ", 10000));
                 c.Exchange();
                 Assert.Equal("LOGIN@0@@@@@&stock|XSHE;future|CL;", c.Login("u1"));
                 c.Subscribe("+", "EXA,CL2602;EXA,GC2602");

@@ -172,6 +172,7 @@ namespace EvdeRex.Tests
 
     /// <summary>
     /// A client of the client link: sends NetInfo frames and reads frame bodies.
+    /// Reads wait up to 10 s: Mono adds a pool thread only each half second, so the first server of a run may take seconds to answer.
     /// </summary>
     public class TestClient : IDisposable
     {
@@ -210,7 +211,7 @@ namespace EvdeRex.Tests
         /// <summary>
         /// The next frame body, or null when none comes within the time.
         /// </summary>
-        public byte[] ReceiveBytes(int timeoutMs = 3000)
+        public byte[] ReceiveBytes(int timeoutMs = 10000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
             byte[] buf = new byte[65536];
@@ -243,7 +244,7 @@ namespace EvdeRex.Tests
             return frames.Dequeue();
         }
 
-        public string Receive(int timeoutMs = 3000)
+        public string Receive(int timeoutMs = 10000)
         {
             byte[] b = ReceiveBytes(timeoutMs);
             return b == null ? null : Encoding.UTF8.GetString(b);
@@ -252,7 +253,7 @@ namespace EvdeRex.Tests
         /// <summary>
         /// Reads until a body contains the text; returns it, or null.
         /// </summary>
-        public string WaitFor(string text, int timeoutMs = 3000)
+        public string WaitFor(string text, int timeoutMs = 10000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
             while (DateTime.Now < end)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -57,8 +56,7 @@ namespace EvdeRex.Tests
             using (var server = new TestServer("DBShare", "", "DoRightCheck", "Yes"))
             {
                 Assert.True(auth.WaitFor("login ", 10000));
-                var checker = typeof(Bootstrap).GetField("priceRightChecker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot);
-                ((PriceRightChecker)checker).onTimeSendHeartbeat();
+                ((PriceRightChecker)TradeDateTests.Field(server.boot, "priceRightChecker")).onTimeSendHeartbeat();
                 Assert.True(auth.WaitFor("hb ", 10000));
                 auth.Restart();
                 Assert.True(auth.WaitFor("login ", 15000));

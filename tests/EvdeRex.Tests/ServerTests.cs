@@ -210,7 +210,7 @@ namespace EvdeRex.Tests
                 string file = addr.Replace('.', '_').Replace(':', '_') + "_0.log";
                 Assert.True(TestServer.LogHas(file, addr + " Send : {(len="));
 
-                object diagnosis = typeof(DispatcherImpl).GetField("diagnosisTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.boot.dispatcher);
+                object diagnosis = TradeDateTests.Field(server.boot.dispatcher, "diagnosisTask");
                 diagnosis.GetType().GetField("intervalInSecond", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnosis, 1);
                 Assert.True(TestServer.LogHas("Diagnosis.log", "LOG2601: " + addr + ";"));
             }

@@ -8,15 +8,13 @@ namespace EvdeRex
     {
         /// <summary>
         /// Returns true when the value fails validation, so callers write only on false. Validation
-        /// requires 1 to 15 characters with no forbidden characters, so an empty string (and a
+        /// requires at least 1 character with no forbidden characters, so an empty string (and a
         /// null, which the validator treats as having no length) is rejected.
         /// </summary>
         private bool ValidateString(String Value)
         {
-            // The 15-character limit applies to every validated setter. A longer value, such as a
-            // connection string or the multi-entry schedule lists written as defaults, is dropped
-            // without any error or exception.
-            System.Configuration.StringValidator validator = new System.Configuration.StringValidator(1, 15, "");
+            // No upper length limit, so a connection string or a multi-entry schedule list can be stored.
+            System.Configuration.StringValidator validator = new System.Configuration.StringValidator(1, int.MaxValue, "");
             try
             {
                 validator.Validate(Value);
@@ -270,8 +268,8 @@ namespace EvdeRex
         {
             get
             {
-                // SendInterval is not among the written defaults, so reading falls back to "".
-                // Setting it throws while the key is absent.
+                // SendInterval is not among the written defaults, so reading falls back to "" and
+                // setting it adds the key.
                 if (ConfigFile.AppSettings.Settings["SendInterval"] != null)
                     return ConfigFile.AppSettings.Settings["SendInterval"].Value;
                 return "";
@@ -280,6 +278,8 @@ namespace EvdeRex
             {
                 if (!ValidateString(value))
                 {
+                    if (ConfigFile.AppSettings.Settings["SendInterval"] == null)
+                        ConfigFile.AppSettings.Settings.Add("SendInterval", value);
                     ConfigFile.AppSettings.Settings["SendInterval"].Value = value;
                 }
             }
@@ -548,8 +548,9 @@ namespace EvdeRex
             set
             {
                 // This setter skips ValidateString, so empty or long values are stored.
-                // FilterExchangeNo is never written as a default, so it throws while the key is
-                // absent.
+                // FilterExchangeNo is never written as a default, so the key is added while absent.
+                if (ConfigFile.AppSettings.Settings["FilterExchangeNo"] == null)
+                    ConfigFile.AppSettings.Settings.Add("FilterExchangeNo", value);
                 ConfigFile.AppSettings.Settings["FilterExchangeNo"].Value = value;
             }
         }
@@ -784,12 +785,19 @@ namespace EvdeRex
                 ConfigFile.AppSettings.Settings.Add("LISTEN_PORT", "8686");
                 ConfigFile.AppSettings.Settings.Add("MULTICAST_IP", "225.0.0.1");
                 ConfigFile.AppSettings.Settings.Add("MULTICAST_PORT", "9800");
+                ConfigFile.AppSettings.Settings.Add("NewMultiCast_IP", "225.0.0.2");
+                ConfigFile.AppSettings.Settings.Add("NewMultiCast_Port", "9801");
+                ConfigFile.AppSettings.Settings.Add("MDHUB_IP", "127.0.0.1");
+                ConfigFile.AppSettings.Settings.Add("MDHUB_PORT", "9900");
+                ConfigFile.AppSettings.Settings.Add("Max_Connection_Cnt", "1000");
+                ConfigFile.AppSettings.Settings.Add("SendBufferSize", "1M");
+                ConfigFile.AppSettings.Settings.Add("SendThread_Cnt", "1");
+                ConfigFile.AppSettings.Settings.Add("SendThread_Priority", "0");
                 ConfigFile.AppSettings.Settings.Add("SEND_BULK_CNT", "8");
 
                 ConfigFile.AppSettings.Settings.Add("SEND_WARN_CNT", "5000");
-                // At well over 15 characters, this value can be seeded here but never replaced
-                // through the DBShare setter.
-                ConfigFile.AppSettings.Settings.Add("DBShare", "Server=192.168.1.225;user id=sa;password=<password>;initial catalog=ForeignShare;Enlist=false;Min Pool Size=1;Max Pool Size=1");
+                // No login is built in: the operator adds the database account to this value.
+                ConfigFile.AppSettings.Settings.Add("DBShare", "Server=192.168.1.225;initial catalog=ForeignShare;Enlist=false;Min Pool Size=1;Max Pool Size=1");
                 ConfigFile.AppSettings.Settings.Add("SQL_GET_CONTRACTS", "NO_OPT");
                 ConfigFile.AppSettings.Settings.Add("RANDOM_UPPER_BOUND", "100");
                 ConfigFile.AppSettings.Settings.Add("IS_CME_DIRECT", "No");
@@ -797,7 +805,8 @@ namespace EvdeRex
                 ConfigFile.AppSettings.Settings.Add("REDIRECT_SUB2", "");
                 ConfigFile.AppSettings.Settings.Add("REDIRECT_SUB2BAK", "");
                 ConfigFile.AppSettings.Settings.Add("MAIL_SERVER_NAME", "smtp.tradingfirm.example");
-                ConfigFile.AppSettings.Settings.Add("MAIL_FROM", "itsupport@tradingfirm.example:<password>");
+                // The operator puts the account's password after the colon.
+                ConfigFile.AppSettings.Settings.Add("MAIL_FROM", "itsupport@tradingfirm.example:");
                 ConfigFile.AppSettings.Settings.Add("MAIL_TO", "operator@tradingfirm.example");
                 ConfigFile.AppSettings.Settings.Add("MAIL_SUBJECT", "Market Sub2 server warning");
                 ConfigFile.AppSettings.Settings.Add("RELOAD_SETTLE_PRX", "");
@@ -807,8 +816,7 @@ namespace EvdeRex
                 ConfigFile.AppSettings.Settings.Add("TargetProductCode", "");
                 ConfigFile.AppSettings.Settings.Add("IsSaveDestinationIPTrace", "Yes");
                 ConfigFile.AppSettings.Settings.Add("IsSaveActiveOption", "No");
-                // Entries are separated by ';' and the fields within an entry by ','. This value
-                // also exceeds the setter's 15-character limit.
+                // Entries are separated by ';' and the fields within an entry by ','.
                 ConfigFile.AppSettings.Settings.Add("BeforeStockOpenTime", ".KR,200,7:55:00;.US,201,21:25:00;.HK,202,8:55:00");
                 ConfigFile.AppSettings.Settings.Add("PinBufferCnt", "6000");
                 ConfigFile.AppSettings.Settings.Add("DoRightCheck", "No");

@@ -25,7 +25,7 @@ namespace EvdeRex
 
             // MailFrom is expected as "address:password"; without a colon, index 1 throws and the
             // type initializer fails, making every later sendMail call throw.
-            String[] addressAndPsw = cfgManager.MailFrom.Split(':');
+            String[] addressAndPsw = cfgManager.MailFrom.Split(new char[] { ':' }, 2);
             mailFrom = addressAndPsw[0];
             accountPsw = addressAndPsw[1];
             if (cfgManager.MailTo != null && cfgManager.MailTo.Trim().Length != 0)
@@ -35,10 +35,10 @@ namespace EvdeRex
             }
             subject = cfgManager.MailSubject;
 
-            // Plain SMTP port 25.
+            // SMTP port 25, switched to TLS (STARTTLS) before the credentials are sent.
             mailClient = new SmtpClient(mailServerName, 25);
             mailClient.UseDefaultCredentials = false;
-          
+            mailClient.EnableSsl = true;
             mailClient.Credentials = new NetworkCredential(mailFrom, accountPsw);
         }
 

@@ -336,8 +336,8 @@ namespace EvdeRex
         {
             List<string> ml = new List<string>();
 
-            string futureDBStr = "Server=192.168.80.30;user id=sa;password=<password>;initial catalog=ForeignShare;Enlist=false;Min Pool Size=1;Max Pool Size=2";
-            string stockDBStr = "Server=192.168.30.100;user id=sa;password=<password>;initial catalog=StockShare;Enlist=false;Min Pool Size=1;Max Pool Size=2";
+            string futureDBStr = this.FutureShareDBStr;
+            string stockDBStr = this.StockShareDBStr;
 
             DBProfileSupport dbpss = new DBProfileSupport(futureDBStr, stockDBStr);
             ProfileService.Instance.Start(dbpss, true);
@@ -373,8 +373,8 @@ namespace EvdeRex
 
             List<string> retList = new List<string>();
 
-            string futureDBStr = "Server=192.168.80.30;user id=sa;password=<password>;initial catalog=ForeignShare;Enlist=false;Min Pool Size=1;Max Pool Size=2";
-            string stockDBStr = "Server=192.168.30.100;user id=sa;password=<password>;initial catalog=StockShare;Enlist=false;Min Pool Size=1;Max Pool Size=2";
+            string futureDBStr = this.FutureShareDBStr;
+            string stockDBStr = this.StockShareDBStr;
 
             DBProfileSupport dbpss = new DBProfileSupport(futureDBStr, stockDBStr);
             ProfileService.Instance.Start(dbpss, true);

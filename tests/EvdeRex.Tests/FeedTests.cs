@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -187,7 +190,17 @@ namespace EvdeRex.Tests
 
         static byte[] Frame(string s) => CommonFunction.ObjectStringToBytes(s);
 
-        static string Smtp(TcpListener l)
+        // A self-signed certificate for the SMTP server's STARTTLS, made by openssl
+        static X509Certificate2 Certificate()
+        {
+            foreach (string args in new[] { "req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 2 -keyout smtp.key -out smtp.crt", "pkcs12 -export -legacy -in smtp.crt -inkey smtp.key -out smtp.pfx -passout pass:" })
+            {
+                Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = Path.GetTempPath(), UseShellExecute = false }).WaitForExit();
+            }
+            return new X509Certificate2(Path.Combine(Path.GetTempPath(), "smtp.pfx"), "");
+        }
+
+        static string Smtp(TcpListener l, X509Certificate2 cert)
         {
             using (var c = l.AcceptTcpClient())
             {
@@ -198,6 +211,21 @@ namespace EvdeRex.Tests
                 for (string line; (line = r.ReadLine()) != null && !line.StartsWith("QUIT");)
                 {
                     sb.AppendLine(line);
+                    if (line.StartsWith("EHLO"))
+                    {
+                        w.WriteLine("250-localhost");
+                        w.WriteLine("250 STARTTLS");
+                        continue;
+                    }
+                    if (line == "STARTTLS")
+                    {
+                        w.WriteLine("220 go on");
+                        var ssl = new SslStream(c.GetStream());
+                        ssl.AuthenticateAsServer(cert);
+                        r = new StreamReader(ssl);
+                        w = new StreamWriter(ssl) { AutoFlush = true, NewLine = "\r\n" };
+                        continue;
+                    }
                     if (line.StartsWith("DATA"))
                     {
                         w.WriteLine("354 go on");
@@ -219,14 +247,18 @@ namespace EvdeRex.Tests
             // Mailer reads its settings in its static constructor, run again below for each case
             var smtp = new TcpListener(IPAddress.Loopback, 25);
             smtp.Start();
+            X509Certificate2 cert = Certificate();
+            ServicePointManager.ServerCertificateValidationCallback = (o, c, ch, e) => c.GetCertHashString() == cert.GetCertHashString();
             try
             {
                 using (new TestConfig("MAIL_TO", "a@localhost;b@localhost;c@localhost"))
                 {
                     typeof(Mailer).TypeInitializer.Invoke(null, null);
-                    var got = Task.Run(() => Smtp(smtp));
+                    var got = Task.Run(() => Smtp(smtp, cert));
                     Mailer.sendMail("the body");
                     string s = got.Result;
+                    // the session turns to TLS before the sender, and so before any credentials
+                    Assert.InRange(s.IndexOf("STARTTLS"), 0, s.IndexOf("MAIL FROM"));
                     Assert.Contains("\nTo: a@localhost\nCc: b@localhost, c@localhost\nSubject: Market Sub2 server warning\n", s);
                     Assert.Contains("\nthe body\n", s);
                 }
@@ -240,6 +272,7 @@ namespace EvdeRex.Tests
             finally
             {
                 smtp.Stop();
+                ServicePointManager.ServerCertificateValidationCallback = null;
             }
         }
     }

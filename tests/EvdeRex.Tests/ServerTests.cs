@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using CommonClassLib;
 using Xunit;
 
@@ -32,6 +33,30 @@ namespace EvdeRex.Tests
                 server.Stop();
                 Assert.Throws<SocketException>(() => new TestClient());
                 Assert.False(UdpBound(9800) || UdpBound(9801));
+            }
+        }
+
+        [Fact]
+        public void FirstRunDefaultsHoldEveryKeyTheServerReadsAndSettersStoreAbsentOrLongValues()
+        {
+            using (new TestConfig())
+            {
+                string own = Path.Combine(Environment.CurrentDirectory, Environment.GetCommandLineArgs()[0]) + ".config";
+                XDocument doc = XDocument.Load(own);
+                doc.Root.Elements("appSettings").Remove();
+                doc.Save(own);
+                new CfgManager();
+                CfgManager cfg = CfgManager.getInstance();
+                Assert.All(new[] { cfg.MDHubIP, cfg.MDHubPort, cfg.NewMultiCast_IP, cfg.NewMultiCast_Port, cfg.MaxConnectionCnt, cfg.SendBufferSize, cfg.SendThreadCnt, cfg.SendThreadPriority }, Assert.NotEmpty);
+                Assert.DoesNotContain("password", File.ReadAllText(own));
+
+                cfg.SendInterval = "5";
+                cfg.FilterExchangeNo = "EXF";
+                cfg.DBShare = "Server=127.0.0.1,14330;initial catalog=ForeignShare";
+                cfg.saveCredentials();
+                new CfgManager();
+                cfg = CfgManager.getInstance();
+                Assert.Equal(new[] { "5", "EXF", "Server=127.0.0.1,14330;initial catalog=ForeignShare" }, new[] { cfg.SendInterval, cfg.FilterExchangeNo, cfg.DBShare });
             }
         }
 

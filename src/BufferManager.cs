@@ -77,8 +77,10 @@ namespace EvdeRex
                 //将done之后的bufferIndex进行缓存
                 m_freeIndexPool.Push(args.Offset);
                 //判断freeIndexPool中是否有相同的值，如果有则抛出异常
-                if (m_freeIndexPool.GroupBy(item => item).Any(item => item.Count() != 1))
+                // A detached args (already freed) or a duplicate offset is taken back out first.
+                if (args.Buffer == null || m_freeIndexPool.GroupBy(item => item).Any(item => item.Count() != 1))
                 {
+                    m_freeIndexPool.Pop();
                     throw new BusinessException("Index is duplicate!");
                 }
                 // Detaches the args from the shared array so a stale args object cannot write into

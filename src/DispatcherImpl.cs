@@ -49,8 +49,7 @@ namespace EvdeRex
         public const string UNSUBSCRIBE_ALL_CONTRACTS = "--";
         /// <summary>
         /// Spare bag that unsubscribeTask fills with surviving workers and swaps in for the live
-        /// one. The old live bag is then cleared and kept as the next spare, so only one extra bag
-        /// exists.
+        /// one. A new spare is made after each swap.
         /// </summary>
         private ConcurrentDictionary<SendWorker, byte> backupWorkerBag;
         private ConcurrentBag<SendWorker> backupWorkerBag2;
@@ -219,16 +218,20 @@ namespace EvdeRex
                     PushCurrentSnapToClient(sendWorker, c);
                 }
 
-                foreach (string c in contracts)
+                // The lock keeps the sweep from swapping a bag out between the lookup and the add.
+                lock (contractSenderDict)
                 {
-                    if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                    foreach (string c in contracts)
                     {
-                        workerBag = new ConcurrentDictionary<SendWorker, byte>();
-                        contractSenderDict.TryAdd(c, workerBag);
+                        if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                        {
+                            workerBag = new ConcurrentDictionary<SendWorker, byte>();
+                            contractSenderDict.TryAdd(c, workerBag);
+                        }
+                        // A repeat subscription overwrites the stage rather than adding a second
+                        // entry.
+                        workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
                     }
-                    // A repeat subscription overwrites the stage rather than adding a second
-                    // entry.
-                    workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
                 }
             }
             catch (Exception e)
@@ -254,35 +257,38 @@ namespace EvdeRex
                 return;
             }
             string addr = sendWorker.remoteAddr;
-            foreach (string c in contractSet)
+            lock (contractSenderDict)
             {
-                //当前请求还没有订阅
-                if (!sendWorker.contracts.Contains(c))
+                foreach (string c in contractSet)
                 {
-                    if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                    //当前请求还没有订阅
+                    if (!sendWorker.contracts.Contains(c))
                     {
-                        workerBag = new ConcurrentDictionary<SendWorker, byte>();
-                        contractSenderDict.TryAdd(c, workerBag);
-                    }
-                    workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
+                        if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                        {
+                            workerBag = new ConcurrentDictionary<SendWorker, byte>();
+                            contractSenderDict.TryAdd(c, workerBag);
+                        }
+                        workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
 
-                    // The key format "contract,address" must match what sumUnsubscribeContracts
-                    // splits on. A contract name containing a comma would be parsed wrongly.
-                    string key = c + "," + addr;
-                    unsubscribeDict.TryRemove(key, out _);
-                }
-                //客户端已经订阅过，但是行情服务可能被重启过，也要重新注册
-                else
-                {
-                    // Registers the contract again even when it is already known, because the bag
-                    // may have been replaced or lost.
-                    if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                        // The key format "contract,address" must match what sumUnsubscribeContracts
+                        // splits on. A contract name containing a comma would be parsed wrongly.
+                        string key = c + "," + addr;
+                        unsubscribeDict.TryRemove(key, out _);
+                    }
+                    //客户端已经订阅过，但是行情服务可能被重启过，也要重新注册
+                    else
                     {
-                        workerBag = new ConcurrentDictionary<SendWorker, byte>();
-                        contractSenderDict.TryAdd(c, workerBag);
-                    }
+                        // Registers the contract again even when it is already known, because the bag
+                        // may have been replaced or lost.
+                        if (!contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                        {
+                            workerBag = new ConcurrentDictionary<SendWorker, byte>();
+                            contractSenderDict.TryAdd(c, workerBag);
+                        }
 
-                    workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
+                        workerBag.AddOrUpdate(sendWorker, stage, (sender, v1) => { return stage; });
+                    }
                 }
             }
             //比较已经订阅的和现在的订阅
@@ -389,13 +395,11 @@ namespace EvdeRex
                 {
                     unsubscribeDict.TryAdd(UNSUBSCRIBE_ALL_CONTRACTS, null);
                 }
-                else
+                // The sweep drops a live worker only from the contracts marked with its address.
+                string addr = sendWorker.remoteAddr;
+                foreach (string c in contracts)
                 {
-                    string addr = sendWorker.remoteAddr;
-                    foreach (string c in contracts)
-                    {
-                        unsubscribeDict.TryAdd(c + "," + addr, null);
-                    }
+                    unsubscribeDict.TryAdd(c + "," + addr, null);
                 }
             }
             catch (Exception e)
@@ -651,9 +655,8 @@ namespace EvdeRex
                 sendWorker.leaveSendProcess();
                 foreach (var workbag in ThreadSendWorkList)
                 {
-                    // This locks the worker, not the list, so it does not exclude the send thread,
-                    // which locks the list.
-                    lock (sendWorker) // lock@sendWorker
+                    // The send thread locks the list for a full pass, so removing takes the same lock.
+                    lock (workbag)
                     {
                         if (workbag.Contains(sendWorker))
                         {
@@ -806,10 +809,10 @@ namespace EvdeRex
                         continue;
                     }
                     string[] contractArr = null;
-                    // Parses the keys before the check and the Clear below. Keys added between the
-                    // parse and the Clear are lost.
+                    // Takes out the keys it parses, and the sentinel below, so keys added meanwhile
+                    // wait for the next sweep.
                     Dictionary<string, HashSet<string>> contractAddrSetDict = sumUnsubscribeContracts();
-                    if (unsubscribeDict.ContainsKey(UNSUBSCRIBE_ALL_CONTRACTS))
+                    if (unsubscribeDict.TryRemove(UNSUBSCRIBE_ALL_CONTRACTS, out _))
                     {
                         contractArr = contractSenderDict.Keys.ToArray();
                     }
@@ -817,33 +820,36 @@ namespace EvdeRex
                     {
                         contractArr = contractAddrSetDict.Keys.ToArray();
                     }
-                    unsubscribeDict.Clear();
 
                     for (int i = 0; i < contractArr.Length; i++)
                     {
                         string c = contractArr[i];
-                        if (contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
+                        // Subscribing takes the same lock, so no worker is added to a bag while it
+                        // is copied and swapped out.
+                        lock (contractSenderDict)
                         {
-                            contractAddrSetDict.TryGetValue(c, out HashSet<string> unsubAddrSet);
-                            foreach (SendWorker worker in workerBag.Keys)
+                            if (contractSenderDict.TryGetValue(c, out ConcurrentDictionary<SendWorker, byte> workerBag))
                             {
-                                if (worker.isSocketBroken)
+                                contractAddrSetDict.TryGetValue(c, out HashSet<string> unsubAddrSet);
+                                foreach (SendWorker worker in workerBag.Keys)
                                 {
-                                    continue;
-                                }
-                                if (unsubAddrSet == null || !unsubAddrSet.Contains(worker.remoteAddr))
-                                {
-                                    backupWorkerBag.TryAdd(worker, workerBag[worker]);
+                                    if (worker.isSocketBroken)
+                                    {
+                                        continue;
+                                    }
+                                    if (unsubAddrSet == null || !unsubAddrSet.Contains(worker.remoteAddr))
+                                    {
+                                        backupWorkerBag.TryAdd(worker, workerBag[worker]);
+                                    }
                                 }
                             }
+                            // Swaps in the filtered bag when the contract has one. The old bag may
+                            // still be read by a dispatch, so the next spare is a new bag.
+                            if (contractSenderDict.TryUpdate(c, backupWorkerBag, workerBag))
+                            {
+                                backupWorkerBag = new ConcurrentDictionary<SendWorker, byte>();
+                            }
                         }
-                        // Swaps in the filtered bag only if the live bag is still the one that was
-                        // read, then reuses the old bag as the next spare. When the contract was
-                        // not found, workerBag is null and the update fails, yet the spare is
-                        // still replaced.
-                        contractSenderDict.TryUpdate(c, backupWorkerBag, workerBag);
-                        backupWorkerBag = workerBag;
-                        backupWorkerBag.Clear();
                     }
 
                 }
@@ -908,6 +914,7 @@ namespace EvdeRex
                 // Uses only the first two parts of the key, so it assumes the contract name
                 // contains no comma.
                 string[] tArr = item.Split(new char[] { ',' });
+                unsubscribeDict.TryRemove(item, out _);
                 HashSet<string> tSet = null;
                 if (dict.ContainsKey(tArr[0]))
                 {

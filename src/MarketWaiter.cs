@@ -176,7 +176,10 @@ namespace EvdeRex
                     }
                 }
 
-                if (msg.Length > 4096 && msg.StartsWith(CommandCode.MARKET01 + "@"))
+                // Only a long '+' request that needs no right check is subscribed in batches; any other
+                // goes through the checks below.
+                if (msg.Length > 4096 && msg.StartsWith(CommandCode.MARKET01 + "@") && inInfo.todayCanUse == "+"
+                    && !(this.doRightCheck && ((SessionStateObj)orso.implProcessState).needCheckRight))
                 {
                     var w = dispatcher.getSendWorker(socket);
                     w.bigReqString = msg;
@@ -243,8 +246,8 @@ namespace EvdeRex
                             }
                             else
                             {
+                                // The session stays checked with no rights, so nothing passes the checks.
                                 inInfo.infoT = "";
-                                sobj2.needCheckRight = false;
 
                                 errorLogger.log(LogLevel.WARNING, "Login check server cann't reutrn result in time of 1S");
                             }
@@ -497,7 +500,7 @@ namespace EvdeRex
 
                             {
                                 var clientWorker = dispatcher.getSendWorker(socket);
-                                if (String.IsNullOrEmpty(inInfo.systemCode))
+                                if (String.IsNullOrEmpty(inInfo.systemCode) || inInfo.systemCode == "S" || inInfo.systemCode == "D")
                                 {
                                     clientWorker.dataInterval = 0;
                                 }
@@ -602,7 +605,7 @@ namespace EvdeRex
 
                             {
                                 var clientWorker = dispatcher.getSendWorker(socket);
-                                if (String.IsNullOrEmpty(inInfo.systemCode))
+                                if (String.IsNullOrEmpty(inInfo.systemCode) || inInfo.systemCode == "S" || inInfo.systemCode == "D")
                                 {
                                     clientWorker.dataInterval = 0;
                                 }

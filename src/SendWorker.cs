@@ -93,7 +93,7 @@ namespace EvdeRex
             CfgManager cfg = CfgManager.getInstance();
             numConnections = Convert.ToInt32(cfg.MaxConnectionCnt);
             m_sendBufferSize = GetSendBufferSize(cfg.SendBufferSize);
-            m_bufferManager = new BufferManager(m_sendBufferSize * numConnections, m_sendBufferSize);
+            m_bufferManager = new BufferManager(checked(m_sendBufferSize * numConnections), m_sendBufferSize);
             m_bufferManager.InitBuffer();         
         }
 
@@ -113,11 +113,11 @@ namespace EvdeRex
                 char c = sendBufferSize.Last();
                 if (c == 'k' || c == 'K')
                 {
-                    return Int32.Parse(sendBufferSize.Substring(0, sendBufferSize.Length - 1)) * 1024;
+                    return checked(Int32.Parse(sendBufferSize.Substring(0, sendBufferSize.Length - 1)) * 1024);
                 }
                 if (c == 'm' || c == 'M')
                 {
-                    return Int32.Parse(sendBufferSize.Substring(0, sendBufferSize.Length - 1)) * 1024 * 1024;
+                    return checked(Int32.Parse(sendBufferSize.Substring(0, sendBufferSize.Length - 1)) * 1024 * 1024);
                 }
 
                 if (Int32.TryParse(sendBufferSize, out int result) && result > 0)
@@ -280,7 +280,7 @@ namespace EvdeRex
 
         /// <summary>
         /// Completes the queue and drains it, so IsCompleted becomes true, then returns the buffer
-        /// slice to the pool. Calls to addData after this point throw.
+        /// slice to the pool and closes the data log. Calls to addData after this point throw.
         /// </summary>
         public void leaveSendProcess()
         {
@@ -292,6 +292,10 @@ namespace EvdeRex
             if (isSetBufferSuccess)
             {
                 m_bufferManager.FreeBuffer(sendSASE);
+            }
+            if (zdLogger != null)
+            {
+                zdLogger.Dispose();
             }
         }
 
@@ -343,6 +347,11 @@ namespace EvdeRex
                 for (int i = 0; i < queueCount && i < maxSendCount; i++)
                 {
                     byte[] notConverData = marketDataBC.Take();
+                    // A message as large as a slice can never be sent from it, so it is dropped.
+                    if (notConverData.Length >= m_sendBufferSize)
+                    {
+                        continue;
+                    }
                     // A message that would reach the end of the slice is held in notSendItem for
                     // the next call. Because of the >=, a batch always stays strictly below
                     // m_sendBufferSize.
@@ -387,6 +396,7 @@ namespace EvdeRex
                 catch (Exception ee)
                 {
                     errorLogger.log(LogLevel.INFO, ee.Message);
+                    isSocketBroken = true;
                     return 0;
                 }
             }

@@ -78,7 +78,10 @@ namespace EvdeRex.Tests
                 c.Subscribe("+", "EXA,CL2602;EXA,GC2602");
                 c.Subscribe("+", "CME_NYMEX,*;SGX,*;CME,*");
                 c.Subscribe("+T", "EXA,CL2603;EXA,GC2603");
-                foreach (string k in "CME_NYMEX2601 SGX2601 CME2601 CL2602 GC2602 CL2603 GC2603".Split(' '))
+                // a request too long for one pass is checked all the same
+                c.Subscribe("+", string.Join(";", Enumerable.Range(2700, 400).Select(i => "EXA,CL" + i)));
+                Thread.Sleep(1000);
+                foreach (string k in "CME_NYMEX2601 SGX2601 CME2601 CL2602 GC2602 CL2603 GC2603 CL2700".Split(' '))
                 {
                     TestServer.SendUdp(9800, "EXA@" + k + "@1@Z");
                 }
@@ -102,6 +105,31 @@ namespace EvdeRex.Tests
                 c.Subscribe("+", "EXA,CL2604");
                 TestServer.SendUdp(9800, "EXA@CL2604@1@Z");
                 Assert.Equal("MARKET01@@@@@@&EXA@CL2604@1@Z", c.Receive());
+            }
+        }
+
+        [Fact]
+        public void WhenTheRightServerDoesNotAnswerInTimeTheSessionGetsNothing()
+        {
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 9831);
+            silent.Start();
+            try
+            {
+                using (var server = new TestServer("DBShare", "", "DoRightCheck", "Yes"))
+                using (var c = new KeyClient())
+                {
+                    object checker = TradeDateTests.Field(server.boot, "priceRightChecker");
+                    Assert.True(SpinWait.SpinUntil(() => (bool)TradeDateTests.Field(checker, "isConnectedRightServer"), 10000));
+                    c.Exchange();
+                    Assert.Equal("LOGIN@0@@@@@&", c.Login("u1"));
+                    c.Subscribe("+", "EXA,GC2605");
+                    TestServer.SendUdp(9800, "EXA@GC2605@1@Z");
+                    Assert.Null(c.Receive(1000));
+                }
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 

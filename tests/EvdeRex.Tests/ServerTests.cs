@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -26,6 +27,12 @@ namespace EvdeRex.Tests
         [Fact]
         public void InitAndFireOpenTheListenerAndFeedPortsAndStopClosesThem()
         {
+            // a send pool past 2 GiB can't be made; it fails instead of wrapping to a wrong size
+            using (new TestConfig("Max_Connection_Cnt", "4096", "SendBufferSize", "1M"))
+            {
+                Assert.Throws<OverflowException>(() => SendWorker.SetSendBuffer());
+            }
+            SendWorker.SetSendBuffer();
             using (var server = new TestServer("DBShare", ""))
             {
                 new TestClient().Dispose();
@@ -109,6 +116,13 @@ namespace EvdeRex.Tests
                 Thread.Sleep(1200);
                 TestServer.SendUdp(9800, "EXA@THR2601@4@Z");
                 Assert.Equal(Head + "EXA@THR2601@4@Z", a.Receive());
+                using (var d = new TestClient())
+                {
+                    // "D" names the futures instance and sets no interval
+                    d.Subscribe("+", "EXA,THR2603", "10", "D");
+                    TestServer.SendUdp(9800, "EXA@THR2603@5@Z");
+                    Assert.Equal(Head + "EXA@THR2603@5@Z", d.Receive());
+                }
             }
         }
 
@@ -123,7 +137,8 @@ namespace EvdeRex.Tests
                 DateTime start = DateTime.Now;
                 TestServer.SendUdp(9800, "EXT@PT2601@5@Z");
                 a.Subscribe("+", "EXT,MI2601");
-                a.Subscribe("-", "EXT,MI2601");
+                // contracts nobody follows have no bag; the sweep goes on past them
+                a.Subscribe("-", "EXT,NOBAG1;EXT,NOBAG2;EXT,NOBAG3;EXT,MI2601;EXT,NOBAG4;EXT,NOBAG5");
                 b.Send(M, "10", "+T", "", "EXT,PT2601;EXT,PT2602");
                 Assert.Equal(Head + "EXT@PT2601@5@Z", b.Receive());
                 b.Subscribe("+T", "EXT,PT2602");
@@ -132,6 +147,7 @@ namespace EvdeRex.Tests
                 Thread.Sleep(1000);
                 TestServer.SendUdp(9800, "EXB@BIG0399@1@Y");
                 Assert.Equal(Head + "EXB@BIG0399@1@Y", big.Receive());
+                big.Send(M, "10", "-", "", many);
                 TestServer.SendUdp(9800, "EXT@MI2601@1@Y");
                 Assert.NotNull(a.Receive());
 
@@ -141,8 +157,10 @@ namespace EvdeRex.Tests
                 TestServer.SendUdp(9800, "EXT@MI2601@2@Y");
                 TestServer.SendUdp(9800, "EXT@PT2601@3@Y");
                 TestServer.SendUdp(9800, "EXT@PT2602@4@Y");
+                TestServer.SendUdp(9800, "EXB@BIG0399@2@Y");
                 Assert.Equal(Head + "EXT@PT2602@4@Y", b.Receive());
                 Assert.Null(a.Receive(500));
+                Assert.Null(big.Receive(500));
             }
         }
 
@@ -155,11 +173,15 @@ namespace EvdeRex.Tests
                 TestServer.SendUdp(9800, "EXS@SET2601@9@Z");
                 TestServer.SendUdp(9801, "0B\0\0" + new string('0', 8) + "EXS@SET2601@3@1");
                 TestServer.SendUdp(9801, "0C\0\0" + new string('0', 8) + "EXS@SET2601@3@2");
+                // a snapshot larger than the send slice (256k) can't go out and is dropped
+                DispatcherImpl.recentMarket["EXS@HUGE"] = CommonFunction.ObjectStringToBytes2(Head + "EXS@HUGE@" + new string('1', 300000));
                 Thread.Sleep(300);
                 a.Send(CommandCode.SETTLEPRICE);
-                Assert.NotNull(a.WaitFor("EXS@SET2601@9@Z"));
-                Assert.NotNull(a.WaitFor("EXS@SET2601@3@1"));
-                Assert.NotNull(a.WaitFor("EXS@SET2601@3@2"));
+                string got = "";
+                Assert.True(SpinWait.SpinUntil(() => (got += a.Receive(100)).Contains("EXS@SET2601@9@Z") && got.Contains("EXS@SET2601@3@1") && got.Contains("EXS@SET2601@3@2"), 10000));
+                for (string s; (s = a.Receive(500)) != null; got += s) { }
+                Assert.DoesNotContain("EXS@HUGE", got);
+                DispatcherImpl.recentMarket.TryRemove("EXS@HUGE", out _);
             }
         }
 
@@ -209,6 +231,10 @@ namespace EvdeRex.Tests
             using (var a = new TestClient())
             {
                 a.Subscribe("+", "EXQ,STA2601");
+                // "--" drops the contracts of the list "++" takes; the sweep at 60 s applies it
+                ContractManager.allContracts = new List<string> { "STA2601" };
+                a.Subscribe("--", "");
+                var late = new Timer(o => TestServer.SendUdp(9800, "EXQ@STA2601@1@Y"), null, 63000, Timeout.Infinite);
                 var stats = server.boot.getStatistics();
                 Assert.Equal("1", stats["ClientCount"][0]);
                 string[] mine = stats[a.tcp.Client.LocalEndPoint.ToString()];
@@ -219,6 +245,7 @@ namespace EvdeRex.Tests
                 Assert.Null(a.Receive(80 * 1000));
                 Thread.Sleep(500);
                 Assert.Equal("0", server.boot.getStatistics()["ClientCount"][0]);
+                late.Dispose();
             }
         }
 

@@ -187,6 +187,7 @@ namespace EvdeRex
         #region 行情处理
         public void onMarketData()
         {
+        restart:
             try
             {
                 lastTimeStamp = Stopwatch.GetTimestamp();
@@ -341,7 +342,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData();
+                    goto restart;
             }
         }
         #endregion
@@ -352,6 +353,7 @@ namespace EvdeRex
         #region 为cme新行情增加老行情长度字段
         public void onMarketData2()
         {
+        restart:
             try
             {
                 firstAtPos = 7;
@@ -443,7 +445,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData2();
+                    goto restart;
             }
         }
 
@@ -453,6 +455,7 @@ namespace EvdeRex
 
         public void onMarketDataFinal()
         {
+        restart:
             try
             {
                 while (!stopFlag)
@@ -556,6 +559,8 @@ namespace EvdeRex
             catch (Exception e)
             {
                 errorLogger.log(1, e.ToString());
+                if (!stopFlag)
+                    goto restart;
             }
         }
         #endregion
@@ -565,6 +570,7 @@ namespace EvdeRex
 
         public void onMarketHighSpeed()
         {
+        restart:
             try
             {
                 firstAtPos = 7;
@@ -612,7 +618,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketHighSpeed();
+                    goto restart;
             }
         }
         #endregion

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -34,17 +36,30 @@ namespace EvdeRex.Tests
             return L1.GetString(b);
         }
 
+        // Keeps the stack depth at which each line is logged.
+        class DepthLog : MemoryLogger
+        {
+            public List<int> depths = new List<int>();
+
+            protected override void write(string line)
+            {
+                depths.Add(new StackTrace().FrameCount);
+                base.write(line);
+            }
+        }
+
         // A UDPMarketFeed on a free port: with a loop, that loop reads while stopProcessData parks the
         // onMarketData that start runs; without one, a direct-transfer feed.
         class FeedRun : IDisposable
         {
             public int port = FreePort();
             public UDPMarketFeed feed;
+            public DepthLog log = new DepthLog(); // the feed's own
 
             public FeedRun(TestServer s, Action<UDPMarketFeed> loop)
             {
                 Bootstrap.stopProcessData = loop != null;
-                feed = new UDPMarketFeed(null, port, s.log, loop == null);
+                feed = new UDPMarketFeed(null, port, log, loop == null);
                 feed.attachDispatcher(s.boot.dispatcher);
                 feed.start();
                 if (loop != null)
@@ -115,6 +130,11 @@ namespace EvdeRex.Tests
             using (var c = new TestClient())
             {
                 c.Subscribe("+", "EXA," + datagram.Split('@')[1]);
+                // a datagram with one '@' fails each loop; it goes on at the same depth
+                TestServer.SendUdp(run.port, "BROKEN@");
+                TestServer.SendUdp(run.port, "BROKEN@");
+                Assert.True(SpinWait.SpinUntil(() => run.log.depths.Count == 2, 10000));
+                Assert.Equal(run.log.depths[0], run.log.depths[1]);
                 TestServer.SendUdp(run.port, datagram);
                 Assert.Equal(expected, Raw(c, expected.Length));
             }

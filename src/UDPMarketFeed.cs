@@ -626,6 +626,7 @@ namespace EvdeRex
         #region CTP 多余增加的社保&&Y
         public void onMarketData_toOld()
         {
+        restart:
             try
             {
                 while (!stopFlag)
@@ -647,7 +648,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData();
+                    goto restart;
             }
         }
         #endregion

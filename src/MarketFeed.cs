@@ -74,7 +74,7 @@ namespace EvdeRex
         {
             try
             {
-                while (!stopFlag)
+                while (!stopFlag && dataFeedThread == Thread.CurrentThread)
                 {
                     // Generates nothing until a dispatcher is attached and at least one client is
                     // connected, polling every five seconds.
@@ -114,7 +114,8 @@ namespace EvdeRex
         public void start()
         {
             stopFlag = false;
-            // A Thread can only be started once, so calling start() again after stop() throws.
+            // A Thread can only be started once, so each start() makes a new one.
+            dataFeedThread = new Thread(onMarketData);
             dataFeedThread.Start();
         }
 

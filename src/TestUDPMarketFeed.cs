@@ -35,7 +35,7 @@ namespace EvdeRex
         {
             try
             {
-                while (!stopFlag)
+                while (!stopFlag && dataFeedThread == Thread.CurrentThread)
                 {
                     // With no dispatcher or no clients, polls every five seconds instead of
                     // reading, so datagrams arriving meanwhile are not dispatched.
@@ -70,6 +70,7 @@ namespace EvdeRex
             // Cleared before starting the thread; otherwise the loop would see the initial true
             // and exit at once.
             stopFlag = false;
+            dataFeedThread = new Thread(onMarketData);
             dataFeedThread.Start();
         }
         public void stop()

@@ -196,9 +196,17 @@ namespace EvdeRex.Tests
                 Assert.Equal("\u0010\0\0\0GOLD-MAR12@1@2@Z", Raw(c, 20));
                 udp.stop();
                 TestServer.SendUdp(port, "\u0010\0\0\0GOLD-NONE0@1@2@Z");
+                udp.start();
+                TestServer.SendUdp(port, "\u0010\0\0\0GOLD-MAR12@1@2@Z");
+                Assert.Equal("\u0010\0\0\0GOLD-MAR12@1@2@Z", Raw(c, 20));
+                udp.stop();
+                TestServer.SendUdp(port, "\u0010\0\0\0GOLD-NONE0@1@2@Z");
 
                 var feed = new TestMarketFeed();
                 feed.attachDispatcher(server.boot.dispatcher);
+                feed.start();
+                Assert.Contains("20.", Raw(c, 8));
+                feed.stop();
                 feed.start();
                 Assert.Contains("20.", Raw(c, 8));
                 feed.stop();

@@ -475,7 +475,7 @@ namespace EvdeRex
                     if (null != targetProductCdSet)
                     {
                         int idx = 5; int secondAtPos = 0;
-                        for (; idx < buffer.Length; idx++)
+                        for (; idx < count; idx++)
                         {
                             if (buffer[idx] == '@')
                             {
@@ -518,7 +518,7 @@ namespace EvdeRex
                         if (null == productCode)
                         {
                             int idx = 5; int secondAtPos = 0;
-                            for (; idx < buffer.Length; idx++)
+                            for (; idx < count; idx++)
                             {
                                 if (buffer[idx] == '@')
                                 {
@@ -594,7 +594,7 @@ namespace EvdeRex
                     int cmpIndex = 0;//市场代码的起始位置
                     int secondAtPos = 0;
                     int idx = 5;
-                    for (; idx < buffer.Length; idx++)
+                    for (; idx < count; idx++)
                     {
                         if (buffer[idx] == '@')
                         {

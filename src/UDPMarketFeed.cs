@@ -708,7 +708,7 @@ namespace EvdeRex
             }
 
             //"FIX"
-            return contractCd.Substring(0, contractCd.Length - 4);
+            return contractCd.Substring(0, Math.Max(0, contractCd.Length - 4));
         }
 
         //V2版老行情-布尔

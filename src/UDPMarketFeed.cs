@@ -673,6 +673,8 @@ namespace EvdeRex
             try
             {
                 receiveSocket.Close();
+                if (null != udpSendSocket)
+                    udpSendSocket.Close();
             }
             catch (Exception e)
             {

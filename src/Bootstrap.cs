@@ -458,6 +458,12 @@ namespace EvdeRex
                 priceRightChecker.stop();
             }
 
+            if (retryConnectTimer != null)
+            {
+                retryConnectTimer.Dispose();
+                TcpSocketClient.Close();
+            }
+
             SqlConnection.ClearAllPools();
         }
 

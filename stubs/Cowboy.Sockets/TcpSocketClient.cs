@@ -155,6 +155,16 @@ namespace Cowboy.Sockets
             }
         }
 
+        // Closes the connection as a lost one is closed, raising ServerDisconnected.
+        public void Close()
+        {
+            TcpClient client = tcp;
+            if (client != null)
+            {
+                Lost(client);
+            }
+        }
+
         private void ReceiveLoop(TcpClient client, NetworkStream s)
         {
             while (true)

@@ -141,7 +141,7 @@ namespace EvdeRex
         {
             // 621355968000000000 is the tick count of 1970-01-01 UTC, so dividing the difference
             // by 10000 logs Unix milliseconds.
-            logger.Info("{0},{1}", (DateTime.Now.ToUniversalTime().Ticks - 621355968000000000L) / 10000, System.Text.Encoding.UTF8.GetString(e.Data));
+            logger.Info("{0},{1}", (DateTime.Now.ToUniversalTime().Ticks - 621355968000000000L) / 10000, System.Text.Encoding.UTF8.GetString(e.Data, e.DataOffset, e.DataLength));
 
             ProcessMessage(e.Data, e.DataOffset, e.DataLength);
         }

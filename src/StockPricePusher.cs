@@ -19,6 +19,7 @@ namespace EvdeRex
         private DateTime dtStamp = DateTime.Now;
 
         private bool isStartFlag;
+        private int runCount;
         private ZDLogger errLogger;
         private ConcurrentDictionary<System.Net.Sockets.Socket, SendWorker> socketSenderDict;
 
@@ -45,7 +46,7 @@ namespace EvdeRex
         {
             this.isStartFlag = true;
 
-            ThreadPool.QueueUserWorkItem(new WaitCallback(this.pushTask));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(this.pushTask), ++runCount);
         }
 
         public void stop()
@@ -59,7 +60,7 @@ namespace EvdeRex
         /// </summary>
         public void pushTask(object stateInfo)
         {
-            while (isStartFlag)
+            while (isStartFlag && (int)stateInfo == runCount)
             {
                 try
                 {
@@ -80,7 +81,7 @@ namespace EvdeRex
                         {
                             foreach (string c in contracts)
                             {
-                                if (!isStartFlag)
+                                if (!isStartFlag || (int)stateInfo != runCount)
                                     return;
 
                                 DispatcherImpl.PushCurrentSnapToClient(sw, c);

@@ -187,6 +187,7 @@ namespace EvdeRex
         #region 行情处理
         public void onMarketData()
         {
+        restart:
             try
             {
                 lastTimeStamp = Stopwatch.GetTimestamp();
@@ -341,7 +342,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData();
+                    goto restart;
             }
         }
         #endregion
@@ -352,6 +353,7 @@ namespace EvdeRex
         #region 为cme新行情增加老行情长度字段
         public void onMarketData2()
         {
+        restart:
             try
             {
                 firstAtPos = 7;
@@ -443,7 +445,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData2();
+                    goto restart;
             }
         }
 
@@ -453,6 +455,7 @@ namespace EvdeRex
 
         public void onMarketDataFinal()
         {
+        restart:
             try
             {
                 while (!stopFlag)
@@ -472,7 +475,7 @@ namespace EvdeRex
                     if (null != targetProductCdSet)
                     {
                         int idx = 5; int secondAtPos = 0;
-                        for (; idx < buffer.Length; idx++)
+                        for (; idx < count; idx++)
                         {
                             if (buffer[idx] == '@')
                             {
@@ -515,7 +518,7 @@ namespace EvdeRex
                         if (null == productCode)
                         {
                             int idx = 5; int secondAtPos = 0;
-                            for (; idx < buffer.Length; idx++)
+                            for (; idx < count; idx++)
                             {
                                 if (buffer[idx] == '@')
                                 {
@@ -556,6 +559,8 @@ namespace EvdeRex
             catch (Exception e)
             {
                 errorLogger.log(1, e.ToString());
+                if (!stopFlag)
+                    goto restart;
             }
         }
         #endregion
@@ -565,6 +570,7 @@ namespace EvdeRex
 
         public void onMarketHighSpeed()
         {
+        restart:
             try
             {
                 firstAtPos = 7;
@@ -588,7 +594,7 @@ namespace EvdeRex
                     int cmpIndex = 0;//市场代码的起始位置
                     int secondAtPos = 0;
                     int idx = 5;
-                    for (; idx < buffer.Length; idx++)
+                    for (; idx < count; idx++)
                     {
                         if (buffer[idx] == '@')
                         {
@@ -612,7 +618,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketHighSpeed();
+                    goto restart;
             }
         }
         #endregion
@@ -620,6 +626,7 @@ namespace EvdeRex
         #region CTP 多余增加的社保&&Y
         public void onMarketData_toOld()
         {
+        restart:
             try
             {
                 while (!stopFlag)
@@ -641,7 +648,7 @@ namespace EvdeRex
             {
                 errorLogger.log(1, e.ToString());
                 if (!stopFlag)
-                    onMarketData();
+                    goto restart;
             }
         }
         #endregion
@@ -666,6 +673,8 @@ namespace EvdeRex
             try
             {
                 receiveSocket.Close();
+                if (null != udpSendSocket)
+                    udpSendSocket.Close();
             }
             catch (Exception e)
             {
@@ -701,7 +710,7 @@ namespace EvdeRex
             }
 
             //"FIX"
-            return contractCd.Substring(0, contractCd.Length - 4);
+            return contractCd.Substring(0, Math.Max(0, contractCd.Length - 4));
         }
 
         //V2版老行情-布尔

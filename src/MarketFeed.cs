@@ -55,7 +55,6 @@ namespace EvdeRex
 
         public TestMarketFeed()
         {
-            dataFeedThread = new Thread(onMarketData);
             contracts = new List<string>();
             contracts.Add("GOLD-MAR12");
             contracts.Add("GOLD-APR12");

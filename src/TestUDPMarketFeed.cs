@@ -15,7 +15,6 @@ namespace EvdeRex
         volatile bool stopFlag = true;
         public TestUDPMarketFeed(string multicastGroup, int port)
         {
-            dataFeedThread = new Thread(onMarketData);
             contracts = new List<string>();
             contracts.Add("GOLD-MAR12");
             contracts.Add("GOLD-APR12");

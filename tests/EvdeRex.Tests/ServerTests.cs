@@ -48,14 +48,13 @@ namespace EvdeRex.Tests
         {
             using (new TestConfig())
             {
-                string own = Path.Combine(Environment.CurrentDirectory, Environment.GetCommandLineArgs()[0]) + ".config";
-                XDocument doc = XDocument.Load(own);
+                XDocument doc = XDocument.Load(TestConfig.own);
                 doc.Root.Elements("appSettings").Remove();
-                doc.Save(own);
+                doc.Save(TestConfig.own);
                 new CfgManager();
                 CfgManager cfg = CfgManager.getInstance();
                 Assert.All(new[] { cfg.MDHubIP, cfg.MDHubPort, cfg.NewMultiCast_IP, cfg.NewMultiCast_Port, cfg.MaxConnectionCnt, cfg.SendBufferSize, cfg.SendThreadCnt, cfg.SendThreadPriority }, Assert.NotEmpty);
-                Assert.DoesNotContain("password", File.ReadAllText(own));
+                Assert.DoesNotContain("password", File.ReadAllText(TestConfig.own));
 
                 cfg.SendInterval = "5";
                 cfg.FilterExchangeNo = "EXF";

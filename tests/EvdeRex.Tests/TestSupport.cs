@@ -26,6 +26,9 @@ namespace EvdeRex.Tests
 
         static TcpListener oneRunAtATime;
 
+        // The config file that CfgManager opens.
+        public static readonly string own = Path.Combine(Environment.CurrentDirectory, Environment.GetCommandLineArgs()[0]) + ".config";
+
         public TestConfig(params string[] keyValues)
         {
             // Test runs share the ports and this config file, so a run waits for any other one.
@@ -53,7 +56,6 @@ namespace EvdeRex.Tests
                 settings.Elements("add").Where(e => (string)e.Attribute("key") == keyValues[i]).Remove();
                 settings.Add(new XElement("add", new XAttribute("key", keyValues[i]), new XAttribute("value", keyValues[i + 1])));
             }
-            string own = Path.Combine(Environment.CurrentDirectory, Environment.GetCommandLineArgs()[0]) + ".config";
             XDocument doc = XDocument.Load(own);
             doc.Root.Elements("appSettings").Remove();
             doc.Root.Add(settings);

@@ -7,6 +7,17 @@ using System.Collections.Concurrent;
 
 namespace EvdeRex
 {
+    /// <summary>
+    /// A feed pushes into the dispatcher it is given, so attach before start.
+    /// </summary>
+    public interface MarketFeed
+    {
+        void attachDispatcher(Dispatcher dispatcher);
+        List<string> getContracts();
+        void start();
+        void stop();
+    }
+
     class RJOMarketFeed : MarketFeed
     {
         private Dispatcher dispatcher;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using AuthCommon;
 using System.Text;
+using CommonClassLib;
 
 namespace EvdeRex
 {
@@ -52,7 +53,7 @@ namespace EvdeRex
                 }
                 catch (Exception ex)
                 {
-                    this.diagLogger.log(1, ex.ToString());
+                    this.diagLogger.log(LogLevel.ERROR, ex.ToString());
                 }
             }
         }
@@ -73,7 +74,7 @@ namespace EvdeRex
                 {
                     sb.Append(sender.remoteAddr).Append(';');
                 }
-                this.diagLogger.log(2, sb.ToString());
+                this.diagLogger.log(LogLevel.INFO, sb.ToString());
             }
         }
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System;
+using CommonClassLib;
 
 namespace EvdeRex
 {
@@ -158,7 +159,7 @@ namespace EvdeRex
                         }
                         catch (Exception ex)
                         {
-                            errorLogger.log(2, "SendThread where " + ex.ToString());
+                            errorLogger.log(LogLevel.INFO, "SendThread where " + ex.ToString());
                         }
                         // With an interval of 0 the loop spins without pausing, using a full core
                         // per send thread.
@@ -236,7 +237,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 
@@ -375,7 +376,7 @@ namespace EvdeRex
                 PushCurrentSnapToClient(sendWorker, c);
             }
             // cnt is never incremented, so the logged send count is always 0.
-            errorLogger.log(2, "req cnt=" + contractSet.Count + "; send cnt=" + cnt);
+            errorLogger.log(LogLevel.INFO, "req cnt=" + contractSet.Count + "; send cnt=" + cnt);
         }
 
 
@@ -404,7 +405,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 
@@ -435,7 +436,7 @@ namespace EvdeRex
                     socket.Close();
                 }
                 catch { }
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 
@@ -667,7 +668,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
             finally
             {
@@ -692,7 +693,7 @@ namespace EvdeRex
                 }
                 catch (Exception e)
                 {
-                    errorLogger.log(1, e.ToString());
+                    errorLogger.log(LogLevel.ERROR, e.ToString());
                 }
             }
         }
@@ -735,7 +736,7 @@ namespace EvdeRex
                 }
                 catch (Exception e)
                 {
-                    errorLogger.log(1, e.ToString());
+                    errorLogger.log(LogLevel.ERROR, e.ToString());
                 }
             }
             diagnosisTask.stop();
@@ -779,7 +780,7 @@ namespace EvdeRex
                 }
                 catch (Exception e)
                 {
-                    errorLogger.log(1, e.ToString());
+                    errorLogger.log(LogLevel.ERROR, e.ToString());
                 }
             }
         }
@@ -863,7 +864,7 @@ namespace EvdeRex
                         backupWorkerBag.Clear();
                     }
                     catch (Exception) { }
-                    errorLogger.log(1, e.ToString());
+                    errorLogger.log(LogLevel.ERROR, e.ToString());
                 }
 
             }
@@ -897,7 +898,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 
@@ -948,7 +949,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 

@@ -99,8 +99,8 @@ namespace EvdeRex
                 if (bizMessageHeader.messageMode == MessageMode.Binary)
                 {
                     var jsonGB = Encoding.UTF8.GetString(bizMessageHeader.byteArr, bizMessageHeader.binaryOffset, bizMessageHeader.binaryCount);
-                    dataLogger.log(1, bizMessageHeader.jsonStr);
-                    dataLogger.log(1, jsonGB);
+                    dataLogger.log(LogLevel.ERROR, bizMessageHeader.jsonStr);
+                    dataLogger.log(LogLevel.ERROR, jsonGB);
                     var requestId = int.Parse(bizMessageHeader.requestId);
 
                     if (relationDict.TryRemove(requestId, out SessionStateObj sessionStateObj))
@@ -123,7 +123,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                dataLogger.log(1, e.ToString());
+                dataLogger.log(LogLevel.ERROR, e.ToString());
             }
         }
 

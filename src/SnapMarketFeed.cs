@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using CommonClassLib;
 
 namespace EvdeRex
 {
@@ -58,7 +59,7 @@ namespace EvdeRex
                 }
                 catch (Exception e)
                 {
-                    errorLogger.log(1, e.ToString());
+                    errorLogger.log(LogLevel.ERROR, e.ToString());
                 }
             }
         }

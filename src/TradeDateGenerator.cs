@@ -323,7 +323,7 @@ namespace EvdeRex
                 }
                 else
                 {
-                    this.errLogger.log(2, "not found key of eventID:" + eventID);
+                    this.errLogger.log(LogLevel.INFO, "not found key of eventID:" + eventID);
                 }
             }
             catch (Exception ex)

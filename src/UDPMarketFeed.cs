@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using CommonClassLib;
 
 namespace EvdeRex
 {
@@ -209,7 +210,7 @@ namespace EvdeRex
                         var newTimestamp = Stopwatch.GetTimestamp();
                         var passMillo = (newTimestamp - lastTimeStamp) * 1000 / Stopwatch.Frequency;
                         var qps = receiveUdpMessageCounter * 1000 / passMillo;
-                        errorLogger.log(1, $"receive UDP QPS : {qps}");
+                        errorLogger.log(LogLevel.ERROR, $"receive UDP QPS : {qps}");
                         receiveUdpMessageCounter = 0;
                         lastTimeStamp = newTimestamp;
                     }
@@ -340,7 +341,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
                 if (!stopFlag)
                     goto restart;
             }
@@ -443,7 +444,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
                 if (!stopFlag)
                     goto restart;
             }
@@ -558,7 +559,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
                 if (!stopFlag)
                     goto restart;
             }
@@ -616,7 +617,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
                 if (!stopFlag)
                     goto restart;
             }
@@ -646,7 +647,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
                 if (!stopFlag)
                     goto restart;
             }
@@ -678,7 +679,7 @@ namespace EvdeRex
             }
             catch (Exception e)
             {
-                errorLogger.log(1, e.ToString());
+                errorLogger.log(LogLevel.ERROR, e.ToString());
             }
             //停止输出
             if(null != strDataBC)

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using CommonClassLib;
 
 namespace AuthCommon
 {
@@ -58,7 +59,7 @@ namespace AuthCommon
             }
             catch (Exception e)
             {
-                errLogger.log(1, e.ToString());
+                errLogger.log(LogLevel.ERROR, e.ToString());
             }
             foreach (RecvStateObject orso in clients.Keys)
             {
@@ -98,7 +99,7 @@ namespace AuthCommon
             }
             catch (Exception e)
             {
-                errLogger.log(1, e.ToString());
+                errLogger.log(LogLevel.ERROR, e.ToString());
             }
             try
             {
@@ -130,7 +131,7 @@ namespace AuthCommon
                     }
                     catch (Exception e)
                     {
-                        errLogger.log(1, orso.remoteIPPort + " bad frame: " + e.Message);
+                        errLogger.log(LogLevel.ERROR, orso.remoteIPPort + " bad frame: " + e.Message);
                         continue;
                     }
                     handleClientMsg(orso.workSocket, msg, orso);
@@ -179,12 +180,12 @@ namespace AuthCommon
 
         public virtual void onSocketCreated(RecvStateObject orso)
         {
-            inLogger.log(2, orso.remoteIPPort + " connected");
+            inLogger.log(LogLevel.INFO, orso.remoteIPPort + " connected");
         }
 
         public virtual void onSocketClosed(RecvStateObject orso)
         {
-            inLogger.log(2, orso.remoteIPPort + " closed");
+            inLogger.log(LogLevel.INFO, orso.remoteIPPort + " closed");
         }
 
         public abstract void handleClientMsg(Socket socket, string msg, RecvStateObject orso);

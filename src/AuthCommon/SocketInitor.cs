@@ -82,7 +82,7 @@ namespace AuthCommon
                 catch (Exception e)
                 {
                     socket.Close();
-                    errLogger.log(1, "connect " + ip + ":" + port + " failed: " + e.Message);
+                    errLogger.log(LogLevel.ERROR, "connect " + ip + ":" + port + " failed: " + e.Message);
                     return;
                 }
                 receiveSocket = socket;
@@ -93,14 +93,14 @@ namespace AuthCommon
                 }
                 catch (Exception e)
                 {
-                    errLogger.log(1, e.ToString());
+                    errLogger.log(LogLevel.ERROR, e.ToString());
                 }
                 heartbeatTimer.Change(heartbeatMs, heartbeatMs);
                 socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, receiveCallback, socket);
             }
             catch (Exception e)
             {
-                errLogger.log(1, e.ToString());
+                errLogger.log(LogLevel.ERROR, e.ToString());
             }
             finally
             {

@@ -165,7 +165,7 @@ namespace EvdeRex
 
                 if (orso.implProcessState == null)
                 {
-                    dispatcher.addMarketClient(orso.workSocket, (List<string>)null, sobj);
+                    dispatcher.addMarketClient(orso.workSocket, null, sobj);
                     var sessionState = new SessionStateObj();
                     orso.implProcessState = sessionState;
                     //add request right list

@@ -186,7 +186,7 @@ namespace EvdeRex
                 // Tuesday to Saturday use IDs from 100; Sunday and Monday use IDs from 0.
                 // timerEventHandler uses the same split to skip IDs of 100 and above on Sunday and
                 // Monday.
-                if ((int)dayOfWeek > 1)
+                if (dayOfWeek > DayOfWeek.Monday)
                     startEid = 100;
 
                 for (int idx = startEid; idx < startEid + timeSpanList.Count; idx++)
@@ -237,7 +237,7 @@ namespace EvdeRex
                     if (DateTime.Today.DayOfWeek == DayOfWeek.Sunday)
                         return;
 
-                    if ((int)DateTime.Today.DayOfWeek < 2 && eventID >= 100)
+                    if (DateTime.Today.DayOfWeek < DayOfWeek.Tuesday && eventID >= 100)
                         return;
 
                     Console.WriteLine("{0} 事件 eventID: {1},开始执行...", DateTime.Now.ToString("[yyyy-MM-dd HH:mm:ss]"), eventID);

@@ -34,9 +34,9 @@ namespace EvdeRex
         private const int LogInfo = 4;
 
         private const byte QuoteHeartBeat = 69;
-        private const byte QuoteSnapData = 65;
-        private const byte QuoteKnockData = 66;
-        private const byte QuoteCommodityStatus = 67;
+        internal const byte QuoteSnapData = 65;
+        internal const byte QuoteKnockData = 66;
+        internal const byte QuoteCommodityStatus = 67;
         private const byte QuoteCommodityIndex = 68;
         private const byte QuoteMinMarketData = 49;
         private const byte QuoteTMarketData = 51;
@@ -176,7 +176,6 @@ namespace EvdeRex
                     // byte 2 the valid length for the five-minute stage.
                     int trueLength = data[offset + 3];
                     int m5Length = data[offset + 2];
-                    int trueDataLength = length;
 
                     //1分钟行情真正有效长度data[offset + 3]
                     //5分钟行情真正有效长度data[offset + 2]
@@ -184,7 +183,7 @@ namespace EvdeRex
                     if (stages != null && stages.Contains(StageMinMarket))
                     {
                         //如果与真实数据包一致，不做处理
-                        if (trueLength == trueDataLength)
+                        if (trueLength == length)
                         {
                             dispatcher.dispatchToStageSub(contract, StageMinMarket, trueMarketData, stage);
                         }
@@ -198,7 +197,7 @@ namespace EvdeRex
                     if (stages != null && stages.Contains(StageM5Market))
                     {
                         //如果与真实数据包一致，不做处理
-                        if (m5Length == trueDataLength)
+                        if (m5Length == length)
                         {
                             dispatcher.dispatchToStageSub(contract, StageM5Market, trueMarketData, stage);
                         }
@@ -297,7 +296,7 @@ namespace EvdeRex
             int lenLen = (messageLength + 2).ToString().Length;
             int packetLen = 8 + lenLen + messageLength + 2;
             //第2个@的位置
-            int signal = GetIndexForPositionChar(data, offset + DataHeaderLength, messageLength - DataHeaderLength, 2, (byte)'@');
+            int secondAtPos = GetIndexForPositionChar(data, offset + DataHeaderLength, messageLength - DataHeaderLength, 2, (byte)'@');
 
             byte[] packet = new byte[packetLen];
             Encoding.ASCII.GetBytes("{(len=").CopyTo(packet, 0);
@@ -311,9 +310,9 @@ namespace EvdeRex
 
             // Rewrites the stage byte just after the second '@'; the five-minute stage leaves it
             // alone when it already says tick data, the one-minute stage always overwrites.
-            if (signal >= 0 && (packet[9 + lenLen + DataHeaderLength + signal + 1] != QuoteTMarketData || stage == QuoteMinMarketData))
+            if (secondAtPos >= 0 && (packet[9 + lenLen + DataHeaderLength + secondAtPos + 1] != QuoteTMarketData || stage == QuoteMinMarketData))
             {
-                packet[9 + lenLen + DataHeaderLength + signal + 1] = stage;
+                packet[9 + lenLen + DataHeaderLength + secondAtPos + 1] = stage;
             }
 
 

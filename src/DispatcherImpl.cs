@@ -103,26 +103,26 @@ namespace EvdeRex
 
             var cfg = CfgManager.getInstance();
 
-            if (int.TryParse(cfg.SendThreadCnt, out int v))
+            if (int.TryParse(cfg.SendThreadCnt, out int threadCnt))
             {
-                sendThreadCnt = v;
+                sendThreadCnt = threadCnt;
             }
-            if (int.TryParse(cfg.SendInterval, out int vvv))
+            if (int.TryParse(cfg.SendInterval, out int intervalInMs))
             {
-                sendIntervalInMs = vvv;
+                sendIntervalInMs = intervalInMs;
             }
-            if (int.TryParse(cfg.SendThreadPriority, out int vvvv))
+            if (int.TryParse(cfg.SendThreadPriority, out int priority))
             {
                 // Only 0, 1 and 2 are recognised; any other number leaves the priority at Normal.
-                if (vvvv == 0)
+                if (priority == 0)
                 {
                     sendThreadPriority = ThreadPriority.Normal;
                 }
-                else if (vvvv == 1)
+                else if (priority == 1)
                 {
                     sendThreadPriority = ThreadPriority.AboveNormal;
                 }
-                else if (vvvv == 2)
+                else if (priority == 2)
                 {
                     sendThreadPriority = ThreadPriority.Highest;
                 }
@@ -152,8 +152,7 @@ namespace EvdeRex
                                     {
                                         continue;
                                     }
-                                    int result = sendWorker.Send();
-                                    cnt += result;
+                                    cnt += sendWorker.Send();
                                 }
                             }
                         }
@@ -580,25 +579,25 @@ namespace EvdeRex
         public void sendMarketSnapshot(Socket socket)
         {
             SendWorker sendWorker = getSendWorker(socket);
-            byte[] v1 = null;
+            byte[] data = null;
             string[] contractArr = recentMarket.Keys.ToArray();
             Console.WriteLine("Send snapshot price begin:");
             for (int i = 0; i < contractArr.Length; i++)
             {
-                recentMarket.TryGetValue(contractArr[i], out v1);
-                if (v1 != null)
+                recentMarket.TryGetValue(contractArr[i], out data);
+                if (data != null)
                 {
-                    sendWorker.addData(v1, 65, contractArr[i], false);
+                    sendWorker.addData(data, Bootstrap.QuoteSnapData, contractArr[i], false);
                 }
-                recentImpliedMarket.TryGetValue(contractArr[i], out v1);
-                if (v1 != null)
+                recentImpliedMarket.TryGetValue(contractArr[i], out data);
+                if (data != null)
                 {
-                    sendWorker.addData(v1, 66, contractArr[i], false);
+                    sendWorker.addData(data, Bootstrap.QuoteKnockData, contractArr[i], false);
                 }
-                recentStatMarket.TryGetValue(contractArr[i], out v1);
-                if (v1 != null)
+                recentStatMarket.TryGetValue(contractArr[i], out data);
+                if (data != null)
                 {
-                    sendWorker.addData(v1, 67, contractArr[i], false);
+                    sendWorker.addData(data, Bootstrap.QuoteCommodityStatus, contractArr[i], false);
                 }
             }
             Console.WriteLine("-Send snapshot price end!");
@@ -959,22 +958,22 @@ namespace EvdeRex
         /// </summary>
         public static void PushCurrentSnapToClient(SendWorker sendWorker, string contract)
         {
-            byte[] v1;
+            byte[] data;
             //最新vd行情先推送
-            recentMarket.TryGetValue(contract, out v1);
-            if (v1 != null)
+            recentMarket.TryGetValue(contract, out data);
+            if (data != null)
             {
-                sendWorker.addData(v1, 0, contract, false);
+                sendWorker.addData(data, 0, contract, false);
             }
-            recentImpliedMarket.TryGetValue(contract, out v1);
-            if (v1 != null)
+            recentImpliedMarket.TryGetValue(contract, out data);
+            if (data != null)
             {
-                sendWorker.addData(v1, 66, contract, false);
+                sendWorker.addData(data, Bootstrap.QuoteKnockData, contract, false);
             }
-            recentStatMarket.TryGetValue(contract, out v1);
-            if (v1 != null)
+            recentStatMarket.TryGetValue(contract, out data);
+            if (data != null)
             {
-                sendWorker.addData(v1, 67, contract, false);
+                sendWorker.addData(data, Bootstrap.QuoteCommodityStatus, contract, false);
             }
         }
         #endregion

@@ -85,9 +85,9 @@ namespace EvdeRex
                     }
                     else
                     {
-                        for (int num = 0; num < idx; num++)
+                        for (int i = 0; i < idx; i++)
                         {
-                            retList.Add(holdList[num]);
+                            retList.Add(holdList[i]);
                         }
 
                         return retList;
@@ -98,22 +98,22 @@ namespace EvdeRex
                 // plain 0..49 order is already chronological.
                 if (idx == 0)
                 {
-                    for (int num = 0; num < this.count; num++)
+                    for (int i = 0; i < this.count; i++)
                     {
-                        retList.Add(holdList[num]);
+                        retList.Add(holdList[i]);
                     }
                     return retList;
                 }
 
                 //如果不为空，按顺序将数组idx到Count-1,0到idx-1依次拷贝
-                for (int num = idx; num < this.count; num++)
+                for (int i = idx; i < this.count; i++)
                 {
-                    retList.Add(holdList[num]);
+                    retList.Add(holdList[i]);
                 }
 
-                for (int num = 0; num < idx; num++)
+                for (int i = 0; i < idx; i++)
                 {
-                    retList.Add(holdList[num]);
+                    retList.Add(holdList[i]);
                 }
             }
 

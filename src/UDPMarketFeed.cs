@@ -243,10 +243,10 @@ namespace EvdeRex
                         //市场合约
                         productCode = Encoding.ASCII.GetString(buffer, firstAtPos, secondAtPos - firstAtPos);
 
-                        var curBrokerId = getProductCD(productCode);
+                        var curProductCd = getProductCD(productCode);
 
                         if (null != targetProductCdSet
-                            && !targetProductCdSet.Contains(curBrokerId))
+                            && !targetProductCdSet.Contains(curProductCd))
                         {
                             continue;
                         }
